@@ -90,7 +90,7 @@ namespace EvneRia.Util
                             if (node2.Name.Equals("material"))
                             {
                                 var matClass = GetMaterialClass(node1.Value, materialName);
-                                material.Class = matClass;
+                                if (node2.Attributes.GetNamedItem("name")?.Value == materialName) material.Class = matClass;
                                 XmlAttributeCollection matAttr = node2.Attributes;
                                 XmlNode node3 = matAttr.GetNamedItem("name");
                                 XmlNodeList materialprop = node3.ChildNodes;

@@ -30,6 +30,42 @@ namespace EvneRia.Util
             return new double[] { A[0] + t * AB[0], A[1] + t * AB[1], A[2] + t * AB[2] };
         }
 
+        /// <summary>
+        /// Moves every node that lies within tol of a member it does not end onto that member;
+        /// with doSplit the members are then split at those nodes.
+        /// </summary>
+        public static void SnapNodesOntoBeams(Dictionary<int, Node> nodeDict, List<Member> memberList, double tol, bool doSplit)
+        {
+            foreach (var m in memberList)
+            {
+                if (!nodeDict.TryGetValue(m.NodeA, out var A) || !nodeDict.TryGetValue(m.NodeB, out var B)) continue;
+
+                foreach (var node in nodeDict.Values)
+                {
+                    if (node.Index == A.Index || node.Index == B.Index) continue;
+
+                    double[] P = ClosestPointOnLineSegment(node.X, node.Y, node.Z, A.X, A.Y, A.Z, B.X, B.Y, B.Z);
+                    double t = GetSegmentParameter(P, new[] { A.X, A.Y, A.Z }, new[] { B.X, B.Y, B.Z });
+                    double dx = node.X - P[0];
+                    double dy = node.Y - P[1];
+                    double dz = node.Z - P[2];
+
+                    // Only nodes beside the member, not beyond its ends
+                    if (t > 1e-6 && t < 0.999999 && Math.Sqrt(dx * dx + dy * dy + dz * dz) < tol)
+                    {
+                        node.X = P[0];
+                        node.Y = P[1];
+                        node.Z = P[2];
+                    }
+                }
+            }
+
+            if (doSplit)
+            {
+                InsertSnappedNodesIntoBeams(nodeDict, memberList, tol);
+            }
+        }
+
         public static void InsertSnappedNodesIntoBeams(
         Dictionary<int, Node> nodeDict,
         List<Member> memberList,

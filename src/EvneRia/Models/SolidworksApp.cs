@@ -37,7 +37,7 @@ namespace EvneRia.Models
 
 
                 string application_settingspath;
-                application_settingspath = assembly_assemblypath + "SeldeZa_settings\\";
+                application_settingspath = assembly_assemblypath + "SkyCiv_settings\\";
                 settings_path = application_settingspath;
                 string config_settings_path = application_settingspath + "config.json";
                 if (System.IO.File.Exists(config_settings_path))

@@ -17,7 +17,7 @@ namespace EvneRia.Util
         public static List<(double[] min, double[] centroid, int sectionId)> _anchorPlates; // pre-computed geometry
         public static ExtractionContext _extractionContext;
 
-        public static List<Feature> GetAllFeaturesByType(ModelDoc2 model, string TypeName, bool OwnerFeature)
+        public static List<Feature> GetAllFeaturesByType(ModelDoc2 model, string TypeName, bool OwnerFeature = false)
         {
             FeatureManager swFM;
             TreeControlItem swFeat;

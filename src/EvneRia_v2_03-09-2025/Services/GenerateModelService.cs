@@ -678,6 +678,7 @@ namespace EvneRia.Services
             var materialDict = MaterialUtil.GetMaterials(App, model, null);
 
             SectionData sectionData = SectionUtil.GetSections(model, App, ref materialDict);
+            SectionMemberCorrelator.BuildSectionMaps(model, sectionData);
             bool modelStatus = true;
 
             // 2) Build base geometry from sketches/bodies
@@ -696,7 +697,7 @@ namespace EvneRia.Services
             EvneRia.Util.MemberUtil.SnapNodesOntoBeams(NodeDict, MemberList, tol: snapTol, doSplit: true);
 
             // Now insert nodes into beams to split members
-            EvneRia.Util.MemberUtil.InsertSnappedNodesIntoBeams(NodeDict, MemberList, tol: 1e-2);
+            EvneRia.Util.MemberUtil.InsertSnappedNodesIntoBeams(NodeDict, MemberList, snapTol: 1e-2);
 
             // Zero length cleanup
             MemberList.RemoveAll(m => m.NodeA == m.NodeB);
