@@ -79,13 +79,14 @@ namespace EvneRia.Tests
                 try { throw new InvalidOperationException("inner cause"); }
                 catch (Exception inner) { throw new ApplicationException("outer failure", inner); }
             }
-            catch (Exception ex) { error = ex; }
+            catch (Exception ex) { error = new AggregateException(ex); }
 
             using (var dialogs = new DialogWatcher())
             {
                 PromptService.ShowErrorDialog("Friendly message.", error);
                 string shown = dialogs.All;
-                Assert.Contains("Friendly message.", shown);
+                Assert.Contains("Friendly message.\n\ninner cause", shown.Replace("\r", ""));
+                Assert.Contains("System.AggregateException", shown);
                 Assert.Contains("System.InvalidOperationException: inner cause", shown);
                 Assert.Contains("System.ApplicationException: outer failure", shown);
             }

@@ -36,6 +36,20 @@ namespace EvneRia.Tests
         }
     }
 
+    /// <summary>Waits for a command that SolidWorks would run on its UI thread, pumping that thread's messages meanwhile.</summary>
+    internal static class Ui
+    {
+        public static void Run(System.Threading.Tasks.Task command)
+        {
+            while (!command.IsCompleted)
+            {
+                Application.DoEvents();
+                Thread.Sleep(10);
+            }
+            command.GetAwaiter().GetResult();
+        }
+    }
+
     /// <summary>
     /// Answers the modal dialogs (message boxes, the error dialog) that come up while it lives, as a
     /// user would: records each one's title and texts, then clicks the button named <c>answer</c>

@@ -58,7 +58,7 @@ namespace EvneRia.Util
 
                     } else
                     {
-                        section = new Section(++sectionCounter, loadSection);
+                        section = new Section(++sectionCounter, resProfile.Item2);
                         section.LoadSection = resProfile.Item2;
                     }
 

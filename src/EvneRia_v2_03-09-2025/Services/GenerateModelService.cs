@@ -781,6 +781,10 @@ namespace EvneRia.Services
                 }
             }
 
+            // the plates' nodes follow the cleaned nodes too
+            foreach (var p in plates)
+                p.nodes = p.nodes.Select(id => NodeDict.TryGetValue(id, out var n) && remap.TryGetValue($"{n.X:0.000000},{n.Y:0.000000},{n.Z:0.000000}", out int newId) ? newId : id).Distinct().ToArray();
+
             // Build and return final model
             var model1 = new SkyCivModelObject(unit_system)
             {

@@ -1,0 +1,162 @@
+using System;
+using System.IO;
+using System.Linq;
+using EvneRia.Commands;
+using EvneRia.Models;
+using EvneRia.Services;
+using Newtonsoft.Json.Linq;
+using SkyCivApi;
+using Xunit;
+
+namespace EvneRia.Tests
+{
+    /// <summary>The Export command against the SkyCiv API stand-in (job 2).</summary>
+    public class ExportTests : IDisposable
+    {
+        private readonly string _folder = Path.Combine(Path.GetTempPath(), "skyciv-" + Guid.NewGuid().ToString("N"));
+        private readonly string _links;
+        private readonly SkyCivApiServer _server;
+
+        public ExportTests()
+        {
+            _links = Path.Combine(_folder, "links.txt");
+            _server = new SkyCivApiServer(18000 + new Random().Next(2000), "export-user", "export-key", _folder);
+            _server.Start();
+            Environment.SetEnvironmentVariable("SKYCIV_API_URL", _server.Url);
+            Environment.SetEnvironmentVariable("CHROME_STUB_LOG", _links);
+            string stubs = Path.GetFullPath(Path.Combine(Models.Dir, "..", "..", "..", "..", "stubs"));
+            Environment.SetEnvironmentVariable("PATH", stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+            SolidworksApp.box_settings = new DialogSettings
+            {
+                username = "export-user", token_ID = "export-key", filename = "Frame", filepath = "/Tests/",
+                node_tol = 0.05, snap_tol = 0.01
+            };
+        }
+
+        public void Dispose()
+        {
+            _server.Dispose();
+            Environment.SetEnvironmentVariable("SKYCIV_API_URL", null);
+        }
+
+        private JObject Saved => JObject.Parse(File.ReadAllText(Path.Combine(_folder, "Tests", "Frame.json")));
+
+        /// <summary>Changes the frame's weldment profile (and its cut list) to standard\type\size.</summary>
+        internal static void Profile(JObject model, string standard, string type, string size)
+        {
+            var features = (JArray)model["features"];
+            features.First(f => (string)f["type"] == "WeldMemberFeat")["profile"] =
+                $@"C:\Program Files\SOLIDWORKS Corp\SOLIDWORKS\lang\english\weldment profiles\{standard}\{type}\{size}.sldlfp";
+            JToken cutList = features.First(f => (string)f["type"] == "CutListFolder");
+            cutList["name"] = size + "<1>";
+            cutList["properties"]["Description"] = size;
+        }
+
+        private static JObject Node(JObject model, double x, double y, double z) =>
+            ((JObject)model["nodes"]).Properties().Select(p => (JObject)p.Value)
+                .Single(n => Math.Abs((double)n["x"] - x) < 1e-6 && Math.Abs((double)n["y"] - y) < 1e-6 && Math.Abs((double)n["z"] - z) < 1e-6);
+
+        private static string IdOf(JObject model, JObject node) => ((JProperty)node.Parent).Name;
+
+        private static JObject MemberBetween(JObject model, JObject a, JObject b)
+        {
+            string idA = IdOf(model, a), idB = IdOf(model, b);
+            return ((JObject)model["members"]).Properties().Select(p => (JObject)p.Value).Single(m =>
+                ((string)m["node_A"] == idA && (string)m["node_B"] == idB) || ((string)m["node_A"] == idB && (string)m["node_B"] == idA));
+        }
+
+        [Fact]
+        public void Export_saves_the_frame_in_SkyCiv_and_opens_the_link()
+        {
+            using (var dialogs = new DialogWatcher())
+            {
+                Ui.Run(new ExportCommand().ExportModelToSkyCiv(Models.Open()));
+                Assert.Empty(dialogs.Dialogs);
+            }
+
+            JObject model = Saved;
+            Assert.Equal("m", (string)model["settings"]["units"]["length"]);
+            Assert.Equal("y", (string)model["settings"]["vertical_axis"]);
+
+            // The frame: the column feet sit on the base plates' centres, the beam joins the column heads
+            JObject foot = Node(model, 0, -0.01, 0), head = Node(model, 0, 4, 0), otherHead = Node(model, 6, 4, 0);
+            JObject column = MemberBetween(model, foot, head);
+            JObject beam = MemberBetween(model, head, otherHead);
+
+            // Its section is W8x31 from SkyCiv's library, of the cut list's material
+            string sectionId = (string)beam["section_id"];
+            Assert.Equal(sectionId, (string)column["section_id"]);
+            JToken section = model["sections"][sectionId];
+            Assert.Equal(new[] { "American", "AISC", "W shapes", "W8x31" }, section["load_section"].ToObject<string[]>());
+            JToken material = model["materials"][(string)section["material_id"]];
+            Assert.Equal("ASTM A36 Steel", (string)material["name"]);
+            Assert.Equal("steel", (string)material["class"]);
+            Assert.Equal(2e11, (double)material["elasticity_modulus"]);
+            Assert.Equal(7850, (double)material["density"]);
+
+            // The two base plates, on existing nodes
+            JObject plates = (JObject)model["plates"];
+            Assert.Equal(2, plates.Count);
+            Assert.All(plates.Properties(), p => Assert.Equal(4, ((JArray)p.Value["nodes"]).Count));
+
+            Assert.Equal(_server.BaseUrl + "/files/Tests/Frame.json", File.ReadAllText(_links).Trim());
+        }
+
+        [Fact]
+        public void Export_with_a_wrong_key_saves_the_redacted_request_and_shows_why()
+        {
+            SolidworksApp.box_settings.token_ID = "wrong-secret-key";
+            DateTime before = DateTime.Now.AddSeconds(-1);
+
+            using (var dialogs = new DialogWatcher())
+            {
+                Ui.Run(new ExportCommand().ExportModelToSkyCiv(Models.Open()));
+                dialogs.WaitFor(1);
+                Assert.Contains("invalid username or key", dialogs.All);
+                Assert.Contains(LoggerService.RequestsDirectory, dialogs.All);
+            }
+
+            string saved = new DirectoryInfo(LoggerService.RequestsDirectory).GetFiles("*.json")
+                .Where(f => f.LastWriteTime >= before).OrderBy(f => f.LastWriteTime).Last().FullName;
+            string request = File.ReadAllText(saved);
+            Assert.DoesNotContain("wrong-secret-key", request);
+            Assert.Equal("***REDACTED***", (string)JObject.Parse(request)["auth"]["key"]);
+            Assert.Equal("export-user", (string)JObject.Parse(request)["auth"]["username"]);
+            Assert.False(Directory.Exists(Path.Combine(_folder, "Tests")));
+            Assert.False(File.Exists(_links));
+        }
+
+        [Fact]
+        public void An_unsupported_profile_is_asked_about_and_answered_yes_exported_with_its_dimensions()
+        {
+            using (var dialogs = new DialogWatcher("Yes"))
+            {
+                Ui.Run(new ExportCommand().ExportModelToSkyCiv(Models.Open(m => Profile(m, "iso", "rectangular tube", "50 x 30 x 2.6"))));
+                Assert.Contains("Some of the Sections did not find match", dialogs.All);
+                Assert.Contains("50 x 30 x 2.6 : Profile Not Supported", dialogs.All);
+            }
+
+            JObject model = Saved;
+            JObject beam = MemberBetween(model, Node(model, 0, 4, 0), Node(model, 6, 4, 0));
+            JToken section = model["sections"][(string)beam["section_id"]];
+            Assert.Equal("hollow rectangle", (string)section["info"]["shape"]);
+            Assert.Equal(50, (double)section["info"]["dimensions"]["height"]);
+            Assert.Equal(30, (double)section["info"]["dimensions"]["width"]);
+            Assert.Equal(2.6, (double)section["info"]["dimensions"]["thickness"]);
+        }
+
+        [Fact]
+        public void A_section_missing_from_the_library_is_asked_about_and_answered_no_nothing_is_sent()
+        {
+            using (var dialogs = new DialogWatcher("No"))
+            {
+                Ui.Run(new ExportCommand().ExportModelToSkyCiv(Models.Open(m => Profile(m, "ansi inch", "w section", "W8x999"))));
+                Assert.Contains("W8x999", dialogs.All);
+                Assert.Single(dialogs.Dialogs);
+            }
+
+            Assert.False(Directory.Exists(Path.Combine(_folder, "Tests")));
+            Assert.False(File.Exists(_links));
+        }
+    }
+}
