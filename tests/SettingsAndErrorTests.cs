@@ -47,6 +47,7 @@ namespace EvneRia.Tests
             Assert.False(form.Visible);
             Assert.Equal("Changed Project", SolidworksApp.box_settings.filename);
             Assert.Equal(0.03, SolidworksApp.box_settings.snap_tol);
+            Assert.Equal("Changed Project", (string)JObject.Parse(File.ReadAllText(Models.SettingsFile))["filename"]);
         }
 
         [Fact]
