@@ -100,8 +100,6 @@ namespace SolidWorks.Interop.sldworks
 
     public class Configuration
     {
-        public string Name => "Default";
-
         /// <summary>A part has no component tree: null, as in the real API.</summary>
         public Component2 GetRootComponent3(bool Resolve) => null;
     }
@@ -134,7 +132,7 @@ namespace SolidWorks.Interop.sldworks
         public object GetFeatureTreeRootItem2(int WhichPane)
         {
             if (WhichPane != (int)swFeatMgrPane_e.swFeatMgrPaneTop) return null;
-            return _root ?? (_root = new TreeControlItem(null, System.IO.Path.GetFileNameWithoutExtension(_doc.PathName), _doc.Features));
+            return _root ?? (_root = new TreeControlItem(null, _doc.Features));
         }
     }
 
@@ -143,11 +141,10 @@ namespace SolidWorks.Interop.sldworks
         private readonly List<TreeControlItem> _children;
         private TreeControlItem _next;
 
-        internal TreeControlItem(Feature feature, string text, IEnumerable<Feature> children)
+        internal TreeControlItem(Feature feature, IEnumerable<Feature> children)
         {
             Object = feature;
-            Text = text;
-            _children = children.Select(f => new TreeControlItem(f, f.Name, f.SubFeatures)).ToList();
+            _children = children.Select(f => new TreeControlItem(f, f.SubFeatures)).ToList();
             for (int i = 0; i + 1 < _children.Count; i++) _children[i]._next = _children[i + 1];
         }
 
@@ -156,8 +153,6 @@ namespace SolidWorks.Interop.sldworks
             : (int)swTreeControlItemType_e.swFeatureManagerItem_Feature;
 
         public object Object { get; }
-
-        public string Text { get; }
 
         public TreeControlItem GetFirstChild() => _children.FirstOrDefault();
 

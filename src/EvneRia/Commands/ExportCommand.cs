@@ -70,7 +70,7 @@ namespace EvneRia.Commands
             string reason = response?.Response?.Msg ?? error?.Message ?? "The SkyCiv API gave no answer.";
             string savedTo = LoggerService.SavePayload($"request-{DateTime.Now:yyyyMMdd-HHmmss-fff}.json", JsonRedactor.RedactAndFormat(requestJson));
             PromptService.ShowErrorDialog(
-                $"The SkyCiv API did not accept the model: {reason}" + Environment.NewLine +
+                $"The model could not be exported to SkyCiv: {reason}" + Environment.NewLine +
                 $"The request was saved to {savedTo ?? "(could not be saved)"}.",
                 error);
         }
