@@ -37,6 +37,7 @@ namespace EvneRia.Tests
         {
             _server.Dispose();
             Environment.SetEnvironmentVariable("SKYCIV_API_URL", null);
+            Directory.Delete(_folder, true);
         }
 
         private JObject Saved => JObject.Parse(File.ReadAllText(Path.Combine(_folder, "Tests", "Frame.json")));
