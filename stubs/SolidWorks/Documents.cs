@@ -67,7 +67,7 @@ namespace SolidWorks.Interop.sldworks
         public object GetBodies2(int BodyType, bool BVisibleOnly)
         {
             bool solid = BodyType == (int)swBodyType_e.swAllBodies || BodyType == (int)swBodyType_e.swSolidBody;
-            return solid && Bodies.Count > 0 ? Bodies.Cast<object>().ToArray() : null;
+            return solid ? Com.ArrayOf(Bodies) : null;
         }
     }
 
@@ -125,7 +125,7 @@ namespace SolidWorks.Interop.sldworks
         public object GetFeatures(bool TopLevelOnly)
         {
             var all = TopLevelOnly ? _doc.Features : _doc.Features.SelectMany(f => f.SelfAndDescendants()).ToList();
-            return all.Count == 0 ? null : all.Cast<object>().ToArray();
+            return Com.ArrayOf(all);
         }
 
         /// <summary>The root of the FeatureManager tree: its children are the top-level features, theirs the sub-features.</summary>

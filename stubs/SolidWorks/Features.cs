@@ -66,11 +66,7 @@ namespace SolidWorks.Interop.sldworks
         public Feature IGetNextSubFeature() => _owner == null ? null : Next(_owner.SubFeatures, this);
 
         /// <summary>Faces of the bodies this feature made; null if it made none.</summary>
-        public object GetFaces()
-        {
-            var faces = Bodies.SelectMany(b => b.Faces).Cast<object>().ToArray();
-            return faces.Length == 0 ? null : faces;
-        }
+        public object GetFaces() => Com.ArrayOf(Bodies.SelectMany(b => b.Faces));
 
         public bool Select2(bool Append, int Mark) => true;
 
@@ -137,7 +133,7 @@ namespace SolidWorks.Interop.sldworks
             _bodies = bodies;
         }
 
-        public object GetBodies() => _bodies.Count == 0 ? null : _bodies.Cast<object>().ToArray();
+        public object GetBodies() => Com.ArrayOf(_bodies);
 
         public object GetFeature() => _feature;
     }
@@ -192,7 +188,7 @@ namespace SolidWorks.Interop.sldworks
 
         public int D2TotalInstances { get; }
 
-        public object PatternBodyArray => _bodies.Count == 0 ? null : _bodies.Cast<object>().ToArray();
+        public object PatternBodyArray => Com.ArrayOf(_bodies);
 
         public MathTransform GetTransform(int Index)
         {
@@ -229,7 +225,7 @@ namespace SolidWorks.Interop.sldworks
 
         public double Spacing2 { get; }
 
-        public object PatternBodyArray => _bodies.Count == 0 ? null : _bodies.Cast<object>().ToArray();
+        public object PatternBodyArray => Com.ArrayOf(_bodies);
 
         public MathTransform GetTransform(int Index) =>
             Index < 0 || Index >= TotalInstances ? null : MathTransform.Rotation(_origin, _direction, Index * Spacing);

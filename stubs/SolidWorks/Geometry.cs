@@ -34,11 +34,11 @@ namespace SolidWorks.Interop.sldworks
 
         public string Name { get; }
 
-        public object GetFaces() => Faces.Count == 0 ? null : Faces.Cast<object>().ToArray();
+        public object GetFaces() => Com.ArrayOf(Faces);
 
-        public object GetEdges() => Edges.Count == 0 ? null : Edges.Cast<object>().ToArray();
+        public object GetEdges() => Com.ArrayOf(Edges);
 
-        public object GetFeatures() => Features.Count == 0 ? null : Features.Cast<object>().ToArray();
+        public object GetFeatures() => Com.ArrayOf(Features);
 
         /// <summary>"database|material name|id" (id from the materials database, 0 if it is not there); "" without material.</summary>
         public string GetMaterialIdName2()
@@ -101,14 +101,10 @@ namespace SolidWorks.Interop.sldworks
     {
         internal readonly List<Loop2> Loops = new List<Loop2>();
 
-        public object GetLoops() => Loops.Count == 0 ? null : Loops.Cast<object>().ToArray();
+        public object GetLoops() => Com.ArrayOf(Loops);
 
         /// <summary>The edges of all its loops, outer loop first.</summary>
-        public object GetEdges()
-        {
-            var edges = Loops.SelectMany(l => l.Edges).Distinct().Cast<object>().ToArray();
-            return edges.Length == 0 ? null : edges;
-        }
+        public object GetEdges() => Com.ArrayOf(Loops.SelectMany(l => l.Edges).Distinct());
     }
 
     public class Loop2
@@ -120,7 +116,7 @@ namespace SolidWorks.Interop.sldworks
 
         public bool IsOuter() => _outer;
 
-        public object GetEdges() => Edges.Count == 0 ? null : Edges.Cast<object>().ToArray();
+        public object GetEdges() => Com.ArrayOf(Edges);
     }
 
     public interface IEdge
@@ -203,6 +199,16 @@ namespace SolidWorks.Interop.sldworks
         internal Vertex(double[] p) { P = new[] { p[0], p[1], p[2] }; }
 
         public object GetPoint() => (double[])P.Clone();
+    }
+
+    internal static class Com
+    {
+        /// <summary>A list as the real API answers it: an object[] of the items, or null when there are none.</summary>
+        internal static object ArrayOf<T>(IEnumerable<T> items)
+        {
+            object[] array = items.Cast<object>().ToArray();
+            return array.Length == 0 ? null : array;
+        }
     }
 
     /// <summary>Small vector helpers for the stand-in.</summary>

@@ -162,7 +162,7 @@ namespace SolidWorks.Interop.sldworks
                 b.Features.Add(f);
             }
             if (j["plane"] is JObject plane)
-                f.Specific = new RefPlane(plane["origin"] == null ? new double[3] : Point(plane["origin"], f.Name + " origin"), Point(plane["normal"], f.Name + " normal"));
+                f.Specific = new RefPlane(Point(plane["origin"], f.Name + " origin", new double[3]), Point(plane["normal"], f.Name + " normal"));
             if (j["sketch"] is JObject sketch)
                 f.Specific = ReadSketch(sketch, f.Name);
             if (j["folder"] != null)
@@ -173,14 +173,14 @@ namespace SolidWorks.Interop.sldworks
             {
                 JToken d1 = lp["d1"], d2 = lp["d2"];
                 f.Definition = new LinearPatternFeatureData(Bodies(lp["bodies"]),
-                    (int?)d1?["instances"] ?? 1, d1?["step"] == null ? new double[3] : Point(d1["step"], f.Name + " d1 step"),
-                    (int?)d2?["instances"] ?? 1, d2?["step"] == null ? new double[3] : Point(d2["step"], f.Name + " d2 step"));
+                    (int?)d1?["instances"] ?? 1, Point(d1?["step"], f.Name + " d1 step", new double[3]),
+                    (int?)d2?["instances"] ?? 1, Point(d2?["step"], f.Name + " d2 step", new double[3]));
             }
             if (j["circularPattern"] is JObject cp)
             {
                 JToken axis = cp["axis"] ?? throw new FormatException(f.Name + ": circularPattern needs an axis");
                 f.Definition = new CircularPatternFeatureData(Bodies(cp["bodies"]),
-                    axis["origin"] == null ? new double[3] : Point(axis["origin"], f.Name + " axis origin"), Point(axis["direction"], f.Name + " axis direction"),
+                    Point(axis["origin"], f.Name + " axis origin", new double[3]), Point(axis["direction"], f.Name + " axis direction"),
                     (int?)cp["instances"] ?? 1, (double?)cp["spacing"] ?? 0, (int?)cp["instances2"] ?? 1, (double?)cp["spacing2"] ?? 0);
             }
             if (j["properties"] is JObject props)
@@ -202,9 +202,9 @@ namespace SolidWorks.Interop.sldworks
             MathTransform placement = MathTransform.Identity;
             if (j["placement"] is JObject p)
                 placement = MathTransform.FromFrame(
-                    p["origin"] == null ? new double[3] : Point(p["origin"], name + " placement origin"),
-                    p["xAxis"] == null ? new double[] { 1, 0, 0 } : Point(p["xAxis"], name + " placement xAxis"),
-                    p["yAxis"] == null ? new double[] { 0, 1, 0 } : Point(p["yAxis"], name + " placement yAxis"));
+                    Point(p["origin"], name + " placement origin", new double[3]),
+                    Point(p["xAxis"], name + " placement xAxis", new double[] { 1, 0, 0 }),
+                    Point(p["yAxis"], name + " placement yAxis", new double[] { 0, 1, 0 }));
             var sketch = new Sketch(placement);
             var points = new Dictionary<string, SketchPoint>();
             SketchPoint At(JToken t)
@@ -240,8 +240,10 @@ namespace SolidWorks.Interop.sldworks
         private static string Text(JObject o, string key) =>
             (string)o[key] ?? throw new FormatException("missing \"" + key + "\" in " + o.ToString(Newtonsoft.Json.Formatting.None));
 
-        private static double[] Point(JToken t, string what)
+        /// <summary>The [x, y, z] at t; fallback when t is absent and a fallback is given.</summary>
+        private static double[] Point(JToken t, string what, double[] fallback = null)
         {
+            if (t == null && fallback != null) return fallback;
             if (!(t is JArray a) || a.Count != 3) throw new FormatException(what + ": expected [x, y, z]");
             return a.Select(x => (double)x).ToArray();
         }

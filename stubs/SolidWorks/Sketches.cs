@@ -17,10 +17,10 @@ namespace SolidWorks.Interop.sldworks
         /// <summary>Maps model coordinates to sketch coordinates; its Inverse() places the sketch in the model.</summary>
         public MathTransform ModelToSketchTransform { get; }
 
-        public object GetSketchSegments() => Segments.Count == 0 ? null : Segments.Cast<object>().ToArray();
+        public object GetSketchSegments() => Com.ArrayOf(Segments);
 
         /// <summary>Every point of the sketch: segment ends, arc centres and lone points.</summary>
-        public object GetSketchPoints2() => Points.Count == 0 ? null : Points.Cast<object>().ToArray();
+        public object GetSketchPoints2() => Com.ArrayOf(Points);
 
         public int GetLineCount2(short CrosshatchFilter) => Segments.OfType<SketchLine>().Count();
 
