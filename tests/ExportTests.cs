@@ -104,6 +104,26 @@ namespace EvneRia.Tests
         }
 
         [Fact]
+        public void Members_from_a_sketch_beneath_their_structural_member_get_its_library_section()
+        {
+            using (var dialogs = new DialogWatcher())
+            {
+                Ui.Run(new ExportCommand().ExportModelToSkyCiv(Models.Open(m =>
+                {
+                    var features = (JArray)m["features"];
+                    JToken sketch = features.First(f => (string)f["type"] == "3DProfileFeature");
+                    sketch.Remove();
+                    features.First(f => (string)f["type"] == "WeldMemberFeat")["subFeatures"] = new JArray(sketch);
+                })));
+                Assert.Empty(dialogs.Dialogs);
+            }
+
+            JObject model = Saved;
+            JObject beam = MemberBetween(model, Node(model, 0, 4, 0), Node(model, 6, 4, 0));
+            Assert.Equal("W8x31", (string)model["sections"][(string)beam["section_id"]]["load_section"][3]);
+        }
+
+        [Fact]
         public void Export_with_a_wrong_key_saves_the_redacted_request_and_shows_why()
         {
             SolidworksApp.box_settings.token_ID = "wrong-secret-key";

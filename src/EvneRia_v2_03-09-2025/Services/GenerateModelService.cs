@@ -1588,7 +1588,7 @@ namespace EvneRia.Services
             if (sectionData.MatchedNameDict.TryGetValue(fileName, out var mapping))
             {
                 // mapping.Item2 is the official SkyCiv section name
-                if (mapping.Item2 is string officialName && nameToIdMap.TryGetValue(officialName, out int id))
+                if (mapping.Item2 is string officialName && nameToIdMap.TryGetValue(officialName.Split(new[] { "::" }, StringSplitOptions.None).Last(), out int id))
                     return id;
             }
             else

@@ -334,7 +334,7 @@ namespace EvneRia.Util
             // Match SW file name to CSV section name via MatchedNameDict
             if (sectionData.MatchedNameDict.TryGetValue(fileName, out var match))
             {
-                string cleanSectionName = match.Item2; // e.g. "TS 8X8X5/8 STL TUBE"
+                string cleanSectionName = match.Item2?.Split(new[] { "::" }, StringSplitOptions.None).Last(); // e.g. "TS 8X8X5/8 STL TUBE"
 
                 if (cleanSectionName != null && swNameToId.TryGetValue(cleanSectionName, out int sectionId))
                     return sectionId;
