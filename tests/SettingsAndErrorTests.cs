@@ -1,4 +1,5 @@
 using System;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -82,9 +83,12 @@ namespace EvneRia.Tests
             }
             catch (Exception ex) { error = new AggregateException(ex); }
 
-            using (var dialogs = new DialogWatcher())
+            Rectangle details = Rectangle.Empty, client = Rectangle.Empty;
+            // The details, once opened, lie inside the dialog
+            using (var dialogs = new DialogWatcher { Inspect = form => { details = form.Controls["detailsTextBox"].Bounds; client = form.ClientRectangle; } })
             {
                 PromptService.ShowErrorDialog("Friendly message.", error);
+                Assert.True(client.Contains(details), $"{details} lies outside {client}");
                 string shown = dialogs.All;
                 Assert.Contains("Friendly message.\n\ninner cause", shown.Replace("\r", ""));
                 Assert.Contains("System.AggregateException", shown);

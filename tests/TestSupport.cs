@@ -70,6 +70,9 @@ namespace EvneRia.Tests
 
         public string All => string.Join("\n----\n", Dialogs);
 
+        /// <summary>Looks at each dialog, its details open, before it is answered.</summary>
+        public Action<Form> Inspect { get; set; }
+
         private void Poll()
         {
             Form[] forms;
@@ -97,6 +100,7 @@ namespace EvneRia.Tests
             // Open the error dialog's details before reading it
             Control details = form.Controls.Find("detailsButton", true).FirstOrDefault();
             (details as Button)?.PerformClick();
+            Inspect?.Invoke(form);
 
             Dialogs.Enqueue(form.Text + "\n" + string.Join("\n", Texts(form)));
             Button button = Controls(form).OfType<Button>().FirstOrDefault(b => b.Text.Replace("&", "") == _answer)

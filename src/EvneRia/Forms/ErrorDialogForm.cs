@@ -67,6 +67,8 @@ namespace EvneRia.Forms
                     detailsTextBox.Visible = !detailsTextBox.Visible;
                     detailsButton.Text = detailsTextBox.Visible ? "Details <<" : "Details >>";
                     ClientSize = new Size(ClientSize.Width, detailsTextBox.Visible ? ExpandedHeight : CollapsedHeight);
+                    // Set once the form is expanded, so the bottom-anchored box keeps its margin inside it
+                    if (detailsTextBox.Visible) detailsTextBox.Height = ExpandedHeight - 162;
                 };
                 Controls.Add(detailsTextBox);
                 Controls.Add(detailsButton);

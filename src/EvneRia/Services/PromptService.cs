@@ -43,23 +43,23 @@ namespace EvneRia.Services
         {
             try
             {
-                Process.Start("Chrome.exe", link);
+                Process.Start("Chrome.exe", link)?.Dispose();
             }
             catch (Exception)
             {
                 try
                 {
-                    Process.Start("Firefox.exe", link);
+                    Process.Start("Firefox.exe", link)?.Dispose();
                 }
                 catch (Exception)
                 {
                     try
                     {
-                        Process.Start("Edge.exe", link);
+                        Process.Start("Edge.exe", link)?.Dispose();
                     }
                     catch (Exception)
                     {
-                        Process.Start("IEXPLORE.exe", link);
+                        Process.Start("IEXPLORE.exe", link)?.Dispose();
                     }
                 }
             }
