@@ -179,5 +179,18 @@ namespace EvneRia.Tests
             Assert.False(Directory.Exists(Path.Combine(_folder, "Tests")));
             Assert.False(File.Exists(_links));
         }
+
+        [Fact]
+        public void Members_come_from_the_sketch_lines_not_from_the_bodies_edges()
+        {
+            using (new DialogWatcher())
+                Ui.Run(new ExportCommand().ExportModelToSkyCiv(Models.Open()));
+
+            // Above the base plates: the column heads, joined to the feet and to each other, and nothing else
+            JObject model = Saved;
+            var above = ((JObject)model["nodes"]).Properties().Where(p => (double)p.Value["y"] > 0).Select(p => p.Name).ToList();
+            Assert.Equal(new[] { IdOf(model, Node(model, 0, 4, 0)), IdOf(model, Node(model, 6, 4, 0)) }.OrderBy(id => id), above.OrderBy(id => id));
+            Assert.Equal(3, ((JObject)model["members"]).Properties().Count(p => above.Contains((string)p.Value["node_A"]) || above.Contains((string)p.Value["node_B"])));
+        }
     }
 }

@@ -1389,11 +1389,12 @@ namespace EvneRia.Services
 
                 memberList.AddRange(newMembers);
                 foreach (var nid in nodeIDs) nodeDict.Remove(nid);
+                foreach (var key in coordKeyToId.Where(kv => nodeIDs.Contains(kv.Value)).Select(kv => kv.Key).ToList()) coordKeyToId[key] = centroidId;
             }
 
-            // Add straight edges of all solid bodies
+            // No members from sketches or patterns: add straight edges of all solid bodies
             bodies = (partDoc?.GetBodies2((int)SolidWorks.Interop.swconst.swBodyType_e.swSolidBody, false)) as object[];
-            if (bodies != null)
+            if (bodies != null && memberList.Count == 0)
             {
                 foreach (SolidWorks.Interop.sldworks.IBody2 body in bodies)
                 {
@@ -1438,9 +1439,11 @@ namespace EvneRia.Services
 
             // Final cleanup
             memberList.RemoveAll(m => !nodeDict.ContainsKey(m.NodeA) || !nodeDict.ContainsKey(m.NodeB) || m.NodeA == m.NodeB);
-            memberList = memberList.GroupBy(m => new { A = Math.Min(m.NodeA, m.NodeB), B = Math.Max(m.NodeA, m.NodeB) })
+            var distinctMembers = memberList.GroupBy(m => new { A = Math.Min(m.NodeA, m.NodeB), B = Math.Max(m.NodeA, m.NodeB) })
                                    .Select(g => g.First())
                                    .ToList();
+            memberList.Clear();
+            memberList.AddRange(distinctMembers);
         }
 
         private static string CoordKey(double x, double y, double z)
