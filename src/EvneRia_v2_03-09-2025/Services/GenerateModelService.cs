@@ -615,7 +615,7 @@ namespace EvneRia.Services
                 }
             }
 
-            if (materialDict == null || materialDict.Count == 0)
+            if (modelStatus && (materialDict == null || materialDict.Count == 0))
             {
                 var result = MessageBox.Show("No Material has been assigned. You can still export and assign the material at S3D end or go back and assign the material before exporting. Do you want to continue ?", "", MessageBoxButtons.YesNo);
                 if (result == DialogResult.Yes)
@@ -721,7 +721,7 @@ namespace EvneRia.Services
                 modelStatus = (result == DialogResult.Yes);
             }
 
-            if (materialDict == null || materialDict.Count == 0)
+            if (modelStatus && (materialDict == null || materialDict.Count == 0))
             {
                 var result = MessageBox.Show("No Material has been assigned. You can still export and assign the material at S3D end or go back and assign the material before exporting. Do you want to continue?", "", MessageBoxButtons.YesNo);
                 modelStatus = (result == DialogResult.Yes);
