@@ -112,6 +112,7 @@ namespace EvneRia.Services
                     continue;
                 }
 
+                skMember = null;
                 if (pFeature.GetSpecificFeature2() is Sketch)
                 {
                     skMember = (Sketch)pFeature.GetSpecificFeature2();
@@ -338,6 +339,10 @@ namespace EvneRia.Services
 
                                                         nodeDict.Add(viewsNumber, new Node(viewsNumber, startPt.X + patDistMulti.X, startPt.Y + patDistMulti.Y, startPt.Z + patDistMulti.Z));
                                                     }
+                                                    else
+                                                    {
+                                                        nodeID = existingID1;
+                                                    }
 
                                                     if (!tempDict.ContainsKey(duplicateID))
                                                     {
@@ -379,6 +384,10 @@ namespace EvneRia.Services
 
                                                         nodeDict.Add(viewsNumber, new Node(viewsNumber, endPt.X + patDistMulti.X, endPt.Y + patDistMulti.Y, endPt.Z + patDistMulti.Z));
                                                     }
+                                                    else
+                                                    {
+                                                        nodeID = existingID1;
+                                                    }
 
                                                     if (!tempDict.ContainsKey(duplicateID1))
                                                     {
@@ -404,7 +413,7 @@ namespace EvneRia.Services
                             }
 
                             int ival = (memberList.Count - 1);
-                            while (ival > 0)
+                            while (ival >= 0)
                             {
                                 Member clone = memberList[ival];
                                 int startNodeID = clone.NodeA;
@@ -550,7 +559,7 @@ namespace EvneRia.Services
                                         }
 
                                         int ival = (memberList.Count - 1);
-                                        while (ival > 0)
+                                        while (ival >= 0)
                                         {
                                             Member clone = memberList[ival];
                                             int startNodeID = clone.NodeA;
