@@ -192,5 +192,27 @@ namespace EvneRia.Tests
             Assert.Equal(new[] { IdOf(model, Node(model, 0, 4, 0)), IdOf(model, Node(model, 6, 4, 0)) }.OrderBy(id => id), above.OrderBy(id => id));
             Assert.Equal(3, ((JObject)model["members"]).Properties().Count(p => above.Contains((string)p.Value["node_A"]) || above.Contains((string)p.Value["node_B"])));
         }
+
+        [Fact]
+        public void An_arc_in_the_frame_sketch_joins_only_its_own_ends()
+        {
+            using (var dialogs = new DialogWatcher())
+            {
+                Ui.Run(new ExportCommand().ExportModelToSkyCiv(Models.Open(m =>
+                {
+                    // The beam becomes an arch over the column heads
+                    JToken sketch = ((JArray)m["features"]).First(f => (string)f["type"] == "3DProfileFeature")["sketch"];
+                    sketch["lines"].Last.Remove();
+                    sketch["arcs"] = JArray.Parse("[{ 'center': [3, 4, 0], 'start': [6, 4, 0], 'end': [0, 4, 0] }]");
+                })));
+                Assert.Empty(dialogs.Dialogs);
+            }
+
+            JObject model = Saved;
+            JObject head = Node(model, 0, 4, 0), otherHead = Node(model, 6, 4, 0);
+            MemberBetween(model, head, otherHead);
+            Assert.Throws<InvalidOperationException>(() => MemberBetween(model, Node(model, 0, -0.01, 0), otherHead));
+            Assert.Throws<InvalidOperationException>(() => Node(model, 3, 4, 0));
+        }
     }
 }
