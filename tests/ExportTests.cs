@@ -193,17 +193,25 @@ namespace EvneRia.Tests
             Assert.Equal(3, ((JObject)model["members"]).Properties().Count(p => above.Contains((string)p.Value["node_A"]) || above.Contains((string)p.Value["node_B"])));
         }
 
-        [Fact]
-        public void An_arc_in_the_frame_sketch_joins_only_its_own_ends()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void An_arc_in_the_frame_sketch_joins_only_its_own_ends(bool beneathTheMember)
         {
             using (var dialogs = new DialogWatcher())
             {
                 Ui.Run(new ExportCommand().ExportModelToSkyCiv(Models.Open(m =>
                 {
-                    // The beam becomes an arch over the column heads
-                    JToken sketch = ((JArray)m["features"]).First(f => (string)f["type"] == "3DProfileFeature")["sketch"];
-                    sketch["lines"].Last.Remove();
-                    sketch["arcs"] = JArray.Parse("[{ 'center': [3, 4, 0], 'start': [6, 4, 0], 'end': [0, 4, 0] }]");
+                    // The beam becomes an arch over the column heads, in a top-level sketch or in one beneath the structural member
+                    var features = (JArray)m["features"];
+                    JToken sketch = features.First(f => (string)f["type"] == "3DProfileFeature");
+                    sketch["sketch"]["lines"].Last.Remove();
+                    sketch["sketch"]["arcs"] = JArray.Parse("[{ 'center': [3, 4, 0], 'start': [6, 4, 0], 'end': [0, 4, 0] }]");
+                    if (beneathTheMember)
+                    {
+                        sketch.Remove();
+                        features.First(f => (string)f["type"] == "WeldMemberFeat")["subFeatures"] = new JArray(sketch);
+                    }
                 })));
                 Assert.Empty(dialogs.Dialogs);
             }
@@ -212,6 +220,7 @@ namespace EvneRia.Tests
             JObject head = Node(model, 0, 4, 0), otherHead = Node(model, 6, 4, 0);
             MemberBetween(model, head, otherHead);
             Assert.Throws<InvalidOperationException>(() => MemberBetween(model, Node(model, 0, -0.01, 0), otherHead));
+            Assert.Throws<InvalidOperationException>(() => MemberBetween(model, Node(model, 6, -0.01, 0), head));
             Assert.Throws<InvalidOperationException>(() => Node(model, 3, 4, 0));
         }
     }

@@ -972,6 +972,11 @@ namespace EvneRia.Services
                                             var sbd = feature.GetDefinition() as SolidWorks.Interop.sldworks.SketchBlockDefinition;
 
                                             var pts = sketch.GetSketchPoints2() as object[];
+                                            // get center point, in model coordinates
+                                            var center = ((mathUtil.CreatePoint(arc.GetCenterPoint()) as SolidWorks.Interop.sldworks.MathPoint).MultiplyTransform(transform) as SolidWorks.Interop.sldworks.MathPoint).ArrayData as double[];
+                                            var centerPt = new EvneRia.Models.XYZ(center[0], center[1], center[2]);
+                                            // get radius
+                                            double radius = arc.GetRadius();
                                             List<SkyCivAPI.Models.Node> aNode = new List<SkyCivAPI.Models.Node>();
                                             foreach (var vPt in pts)
                                             {
@@ -983,6 +988,9 @@ namespace EvneRia.Services
                                                     var mpTrans = mp.MultiplyTransform(transform) as SolidWorks.Interop.sldworks.MathPoint;
 
                                                     var p0 = mpTrans.ArrayData as double[];
+                                                    // only the points on this arc
+                                                    if (Math.Abs(EvneRia.Util.NodeUtil.GetDistance(centerPt, new EvneRia.Models.XYZ(p0[0], p0[1], p0[2])) - radius) > tol)
+                                                        continue;
                                                     int idA;
                                                     // check if exists in dict
                                                     var localcoordKey = $"{p0[0]:F6}_{p0[1]:F6}_{p0[2]:F6}";
@@ -1003,20 +1011,19 @@ namespace EvneRia.Services
                                                     }
                                                 }
                                             }
-                                            // get center point
-                                            var center = arc.GetCenterPoint() as double[];
-                                            var centerPt = new EvneRia.Models.XYZ(center[0], center[1], center[2]);
-                                            // get radius
-                                            double radius = arc.GetRadius();
+                                            // angles about the center, in the arc's plane, from the first point
+                                            EvneRia.Models.XYZ FromCenter(SkyCivAPI.Models.Node p) => new EvneRia.Models.XYZ(p.X - centerPt.X, p.Y - centerPt.Y, p.Z - centerPt.Z);
+                                            var refVec = aNode.Count > 0 ? FromCenter(aNode[0]) : null;
+                                            var normal = aNode.Select(p => EvneRia.Util.NodeUtil.Cross(refVec, FromCenter(p))).FirstOrDefault(v => EvneRia.Util.SketchUtil.Dot(v, v) > 1e-12) ?? new EvneRia.Models.XYZ(0, 0, 1);
                                             aNode.Sort(new Comparison<SkyCivAPI.Models.Node>((a, b) =>
                                             {
-                                                double GetAngleXZ(SkyCivAPI.Models.Node p)
+                                                double GetAngle(SkyCivAPI.Models.Node p)
                                                 {
-                                                    return Math.Atan2(p.Z, p.X);
+                                                    return EvneRia.Util.SketchUtil.VectorAngleInPlane(FromCenter(p), refVec, normal);
                                                 }
 
-                                                double angleA = GetAngleXZ(a);
-                                                double angleB = GetAngleXZ(b);
+                                                double angleA = GetAngle(a);
+                                                double angleB = GetAngle(b);
 
                                                 return angleA.CompareTo(angleB);
                                             }));
