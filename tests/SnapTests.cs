@@ -48,5 +48,21 @@ namespace EvneRia.Tests
             Assert.Equal(0, nodes[3].X, 9);
             Assert.Single(members);
         }
+
+        [Fact]
+        public void A_member_on_a_missing_node_is_passed_over_and_the_others_still_split()
+        {
+            var nodes = new Dictionary<int, Node>
+            {
+                [1] = new Node(1, 0, 0, 0),
+                [2] = new Node(2, 4, 0, 0),
+                [3] = new Node(3, 2, 0.005, 0)
+            };
+            var members = new List<Member> { new Member(1, 9, 2, 1), new Member(2, 1, 2, 1) };
+
+            MemberUtil.SnapNodesOntoBeams(nodes, members, tol: 0.01, doSplit: true);
+
+            Assert.Equal(new[] { (1, 3), (2, 3), (2, 9) }, members.Select(m => (System.Math.Min(m.NodeA, m.NodeB), System.Math.Max(m.NodeA, m.NodeB))).OrderBy(p => p));
+        }
     }
 }

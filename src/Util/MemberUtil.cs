@@ -76,8 +76,7 @@ namespace EvneRia.Util
 
             foreach (var m in memberList.ToList())
             {
-                var A = nodeDict[m.NodeA];
-                var B = nodeDict[m.NodeB];
+                if (!nodeDict.TryGetValue(m.NodeA, out var A) || !nodeDict.TryGetValue(m.NodeB, out var B)) continue;
 
                 var nodesOnBeam = new List<(int idx, double t)>();
 
