@@ -334,24 +334,25 @@ namespace EvneRia.Util
             SketchArc arc = seg as SketchArc;
             IMathUtility swMath = (IMathUtility)swApp.GetMathUtility();
             Sketch sketch = seg.GetSketch();
-            MathTransform swTransform = sketch.ModelToSketchTransform;
+            MathTransform swTransform = sketch.ModelToSketchTransform?.Inverse() as MathTransform; // sketch to model
             if (swTransform == null)
                 return;
 
             double radius = arc.GetRadius();
+            double[] center = (double[])arc.GetCenterPoint();
             List<int> circleNodeIds = new List<int>();
 
             for (int i = 0; i < segments; i++)
             {
                 double theta = 2 * Math.PI * i / segments;
-                // Local arc coordinates (relative to arc center)
-                double px = radius * Math.Cos(theta);
-                double py = radius * Math.Sin(theta);
-                double pz = 0.0;
+                // Sketch coordinates, around the arc center
+                double px = center[0] + radius * Math.Cos(theta);
+                double py = center[1] + radius * Math.Sin(theta);
+                double pz = center[2];
 
-                // Convert local point with the sketch transform
+                // Convert the sketch point to model coordinates
                 IMathPoint swPt = (IMathPoint)swMath.CreatePoint(new double[] { px, py, pz });
-                IMathPoint globalPt = (IMathPoint)swTransform.Multiply(swPt);
+                IMathPoint globalPt = (IMathPoint)swPt.MultiplyTransform(swTransform);
                 if (globalPt == null) continue;
                 double[] ptArr = (double[])globalPt.ArrayData;
 
@@ -399,11 +400,12 @@ namespace EvneRia.Util
                 // Get the transformation matrix
                 MathTransform modelTransform = modelView.Transform;
                 double[] transformArray = (double[])modelTransform.ArrayData;
-                double[] vecRight = new double[] { transformArray[0], transformArray[1], transformArray[2] };
-                double[] vecUp = new double[] { transformArray[4], transformArray[5], transformArray[6] };
-                double[] vecIn = new double[] { transformArray[8], transformArray[9], transformArray[10] };
+                // The rotation's columns: the screen's right, up and in directions in model coordinates
+                double[] vecRight = new double[] { transformArray[0], transformArray[3], transformArray[6] };
+                double[] vecUp = new double[] { transformArray[1], transformArray[4], transformArray[7] };
+                double[] vecIn = new double[] { transformArray[2], transformArray[5], transformArray[8] };
 
-                string[] axisNames = new[] { "X", "Y", "Z" };
+                string[] axisNames = new[] { "x", "y", "z" };
                 double[,] abs = {
                     { Math.Abs(vecRight[0]), Math.Abs(vecRight[1]), Math.Abs(vecRight[2]) },
                     { Math.Abs(vecUp[0]), Math.Abs(vecUp[1]), Math.Abs(vecUp[2]) },
@@ -412,7 +414,7 @@ namespace EvneRia.Util
                 double maxVal = 0;
                 int maxRow = 0, maxCol = 0;
 
-                for (int i = 0; i < 3; i++)
+                for (int i = 1; i < 2; i++) // only the Up row gives the vertical axis
                     for (int j = 0; j < 3; j++)
                         if (abs[i, j] > maxVal)
                         {
@@ -533,6 +535,9 @@ namespace EvneRia.Util
                 {
                     // Always use sketch points for arcs/circles for accuracy
                     object[] arcPts = swSketch.GetSketchPoints2() as object[];
+                    // Its center in model coordinates, and its radius
+                    double[] c = (double[])((MathPoint)((MathPoint)swMath.CreatePoint(swArc.GetCenterPoint())).MultiplyTransform(invTrans)).ArrayData;
+                    double radius = swArc.GetRadius();
                     List<Node> arcNodes = new List<Node>();
                     foreach (object ptObj in arcPts)
                     {
@@ -543,6 +548,9 @@ namespace EvneRia.Util
                             MathPoint swMathPt = (MathPoint)swMath.CreatePoint(localPt);
                             MathPoint globalMP = (MathPoint)swMathPt.MultiplyTransform(invTrans);
                             double[] gPt = (double[])globalMP.ArrayData;
+                            // Only the points on this arc
+                            if (Math.Abs(Distance(new XYZ(gPt[0], gPt[1], gPt[2]), new XYZ(c[0], c[1], c[2])) - radius) > 1e-4)
+                                continue;
 
                             string key = $"{gPt[0]:F6}_{gPt[1]:F6}_{gPt[2]:F6}";
                             int nodeID;
@@ -560,10 +568,13 @@ namespace EvneRia.Util
                                 arcNodes.Add(node);
                         }
                     }
-                    // Connect in order around the arc/circle
+                    // Connect in order around the arc/circle: angles about its center, in its plane, from the first point
+                    XYZ FromCenter(Node n) => new XYZ(n.X - c[0], n.Y - c[1], n.Z - c[2]);
+                    XYZ refVec = arcNodes.Count > 0 ? FromCenter(arcNodes[0]) : null;
+                    XYZ normal = arcNodes.Select(n => NodeUtil.Cross(refVec, FromCenter(n))).FirstOrDefault(v => Dot(v, v) > 1e-12) ?? new XYZ(0, 0, 1);
                     arcNodes.Sort((a, b) => {
-                        double angA = Math.Atan2(a.Z, a.X);
-                        double angB = Math.Atan2(b.Z, b.X);
+                        double angA = VectorAngleInPlane(FromCenter(a), refVec, normal);
+                        double angB = VectorAngleInPlane(FromCenter(b), refVec, normal);
                         return angA.CompareTo(angB);
                     });
                     for (int i = 0; i < arcNodes.Count; i++)
