@@ -223,5 +223,36 @@ namespace EvneRia.Tests
             Assert.Throws<InvalidOperationException>(() => MemberBetween(model, Node(model, 6, -0.01, 0), head));
             Assert.Throws<InvalidOperationException>(() => Node(model, 3, 4, 0));
         }
+
+        [Fact]
+        public void A_plate_edge_arc_across_180_degrees_gets_members_along_it_between_its_own_points()
+        {
+            // A slab: an arc about (10, 0, 0), counter-clockwise about +y from 150 to 240 degrees (from +z towards +x),
+            // closed by a chord; a post of the frame's sketch stands on the arc's start
+            double[] P(double deg) => new[] { 10 + 2 * Math.Sin(deg * Math.PI / 180), 0, 2 * Math.Cos(deg * Math.PI / 180) };
+            using (var dialogs = new DialogWatcher())
+            {
+                Ui.Run(new ExportCommand().ExportModelToSkyCiv(Models.Open(m =>
+                {
+                    ((JArray)m["bodies"]).Add(JObject.FromObject(new { name = "Slab", faces = new[] { new { loops = new[] { new { edges = new object[] {
+                        new { arc = new { center = new[] { 10.0, 0, 0 }, axis = new[] { 0.0, 1, 0 }, start = P(150), end = P(240) } },
+                        new { line = new[] { P(240), P(150) } } } } } } } }));
+                    ((JArray)m["features"]).Add(JObject.FromObject(new { name = "Slab", type = "Extrusion", bodies = new[] { "Slab" } }));
+                    ((JArray)m["features"].First(f => (string)f["type"] == "3DProfileFeature")["sketch"]["lines"]).Add(JArray.FromObject(new[] { P(150), new[] { 11, 3, P(150)[2] } }));
+                })));
+                Assert.Empty(dialogs.Dialogs);
+            }
+
+            JObject model = Saved;
+            var at = ((JObject)model["nodes"]).Properties().ToDictionary(p => p.Name, p => new[] { (double)p.Value["x"], (double)p.Value["y"], (double)p.Value["z"] });
+            bool OnArc(string id) => at[id][1] == 0 && Math.Abs(Math.Sqrt(Math.Pow(at[id][0] - 10, 2) + Math.Pow(at[id][2], 2)) - 2) < 1e-6;
+            Assert.All(at.Keys.Where(OnArc), id => Assert.True(at[id][2] < -0.999, "off the arc: " + string.Join(", ", at[id])));
+            foreach (JToken m in ((JObject)model["members"]).Values())
+            {
+                string a = (string)m["node_A"], b = (string)m["node_B"];
+                Assert.NotEqual(a, b);
+                if (OnArc(a) != OnArc(b)) Assert.Equal(3, at[OnArc(a) ? b : a][1]);   // only the post leaves the arc
+            }
+        }
     }
 }

@@ -18,6 +18,7 @@ namespace EvneRia.Util
             var edgeCoordinates = new List<XYZ>();
 
             double startAngle = 0, endAngle = 0;
+            double sense = 0; // > 0 where the arc runs the way its angles below grow
             double y = 0, z = 0;
 
             if (edge.IGetCurve() != null)
@@ -46,26 +47,33 @@ namespace EvneRia.Util
 
                             startAngle = Math.Atan2(vertexPoint[1] - circleParams[1], vertexPoint[2] - circleParams[2]) * (180.0 / Math.PI);
                             endAngle = Math.Atan2(endPoint[1] - circleParams[1], endPoint[2] - circleParams[2]) * (180.0 / Math.PI);
-
+                            sense = -circleParams[3];
                         }
                         if (!edgeCoordinates.Select(p => p.Y).Distinct().Skip(1).Any())
                         {
                             startAngle = Math.Atan2(vertexPoint[0] - circleParams[0], vertexPoint[2] - circleParams[2]) * (180.0 / Math.PI);
                             endAngle = Math.Atan2(endPoint[0] - circleParams[0], endPoint[2] - circleParams[2]) * (180.0 / Math.PI);
+                            sense = circleParams[4];
                         }
                         if (!edgeCoordinates.Select(p => p.Z).Distinct().Skip(1).Any())
                         {
                             startAngle = Math.Atan2(vertexPoint[0] - circleParams[0], vertexPoint[1] - circleParams[1]) * (180.0 / Math.PI);
                             endAngle = Math.Atan2(endPoint[0] - circleParams[0], endPoint[1] - circleParams[1]) * (180.0 / Math.PI);
+                            sense = -circleParams[5];
                         }
+                        // The edge runs counter-clockwise about the curve's axis from start to end
                         int direction = 0;
-                        if (startAngle < endAngle)
+                        if (sense > 0)
                         {
                             direction = 1;
                         }
                         else
                         {
                             direction = -1;
+                        }
+                        if ((endAngle - startAngle) * direction <= 0)
+                        {
+                            endAngle += 360 * direction; // across +/-180 degrees, or the whole circle
                         }
 
                         XYZ midPoint = null;

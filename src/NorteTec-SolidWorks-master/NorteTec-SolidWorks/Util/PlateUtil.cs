@@ -93,6 +93,7 @@ namespace EvneRia.Util
                                             Node n = new Node(NodeID, point1.X, point1.Y, point1.Z);
                                             NodeDict.Add(NodeID, n);
                                         }
+                                        int id1 = NodeUtil.GetExistingID(point1.X, point1.Y, point1.Z, NodeDict.Values.ToList(), 0.12);
 
                                         XYZ point2 = nodes_pts_cur_edge[k + 1];
                                         if (!NodeUtil.containsID(point2.X, point2.Y, point2.Z, NodeDict.Values.ToList()))
@@ -102,11 +103,12 @@ namespace EvneRia.Util
                                             Node n = new Node(NodeID, point2.X, point2.Y, point2.Z);
                                             NodeDict.Add(NodeID, n);
                                         }
+                                        int id2 = NodeUtil.GetExistingID(point2.X, point2.Y, point2.Z, NodeDict.Values.ToList(), 0.12);
 
                                         /* Add members accordingly */
-                                        if (point1 != null && point2 != null)
+                                        if (point1 != null && point2 != null && id1 != id2)
                                         {
-                                            Member m = new Member(MemberList.Count + 1, NodeID - 1, NodeID, 1) { RotationAngle = 0 };
+                                            Member m = new Member(MemberList.Count + 1, id1, id2, 1) { RotationAngle = 0 };
                                             if (!MemberList.Contains(m))
                                             {
                                                 MemberList.Add(m);
@@ -159,6 +161,9 @@ namespace EvneRia.Util
 
                             for (int k = 0; k + 1 < boundBoxPointsArr.Count(); k++)
                             {
+                                /* an arc's end comes twice, as vertex and as intermediate point: no member between them */
+                                if (NodeUtil.GetDistance(boundBoxPointsArr[k], boundBoxPointsArr[k + 1]) < 1e-6) continue;
+
                                 Node node1 = null;
                                 Node node2 = null;
                                 int id1 = 0;
@@ -178,9 +183,9 @@ namespace EvneRia.Util
                                 }
                                 else
                                 {
+                                    id1 = nodeId;
                                     if (!nodeIds.Contains(nodeId))
                                     {
-                                        id1 = nodeId;
                                         nodeIds.Add(nodeId);
                                     }
                                 }
@@ -198,9 +203,9 @@ namespace EvneRia.Util
                                 }
                                 else
                                 {
+                                    id2 = nodeId;
                                     if (!nodeIds.Contains(nodeId))
                                     {
-                                        id2 = nodeId;
                                         nodeIds.Add(nodeId);
                                     }
                                 }
