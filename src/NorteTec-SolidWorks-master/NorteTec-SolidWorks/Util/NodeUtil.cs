@@ -350,7 +350,7 @@ namespace EvneRia.Util
                         var ang1 = (ToDegrees(Math.Atan2(a.Y - center.Y, a.Z - center.Z)) + 360) % 360;
                         var ang2 = (ToDegrees(Math.Atan2(b.Y - center.Y, b.Z - center.Z)) + 360) % 360;
 
-                        return (int)(ang1 - ang2);
+                        return ang1.CompareTo(ang2);
                     });
                 }
 
@@ -361,7 +361,7 @@ namespace EvneRia.Util
                         var ang1 = (ToDegrees(Math.Atan2(a.X - center.X, a.Z - center.Z)) + 360) % 360;
                         var ang2 = (ToDegrees(Math.Atan2(b.X - center.X, b.Z - center.Z)) + 360) % 360;
 
-                        return (int)(ang1 - ang2);
+                        return ang1.CompareTo(ang2);
                     });
                 }
 
@@ -372,7 +372,7 @@ namespace EvneRia.Util
                         var ang1 = (ToDegrees(Math.Atan2(a.X - center.X, a.Y - center.Y)) + 360) % 360;
                         var ang2 = (ToDegrees(Math.Atan2(b.X - center.X, b.Y - center.Y)) + 360) % 360;
 
-                        return (int)(ang1 - ang2);
+                        return ang1.CompareTo(ang2);
                     });
                 }
             }
