@@ -4,6 +4,7 @@ using SolidWorks.Interop.sldworks;
 using SolidWorks.Interop.swconst;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Xml;
 
@@ -68,7 +69,7 @@ namespace EvneRia.Util
         public static Material ReadMaterialDatabase(ISldWorks App, int materialIndex, String materialName, String materialDB)
         {
             XmlDocument doc = new XmlDocument();
-            var materailFileLoc = App.GetExecutablePath() + @"\lang\english\sldmaterials\solidworks materials.sldmat";
+            var materailFileLoc = App.GetExecutablePath() + @"\lang\english\sldmaterials\" + materialDB.ToLower() + ".sldmat";
 
             bool isExist = System.IO.File.Exists(materailFileLoc);
             Material material = null;
@@ -108,23 +109,23 @@ namespace EvneRia.Util
                                                 {
                                                     if (node4.Name.Equals("EX"))
                                                     {
-                                                        double.TryParse(node4.Value != null ? node4.Value : node4.Attributes[1].Value, out material.Elasticity_modulus);
+                                                        double.TryParse(node4.Value != null ? node4.Value : node4.Attributes[1].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out material.Elasticity_modulus);
                                                     }
                                                     if (node4.Name.Equals("NUXY"))
                                                     {
-                                                        double.TryParse(node4.Value != null ? node4.Value : node4.Attributes[1].Value, out material.Poissons_ratio);
+                                                        double.TryParse(node4.Value != null ? node4.Value : node4.Attributes[1].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out material.Poissons_ratio);
                                                     }
                                                     if (node4.Name.Equals("SIGYLD"))
                                                     {
-                                                        double.TryParse(node4.Value != null ? node4.Value : node4.Attributes[1].Value, out material.YieldStrength);
+                                                        double.TryParse(node4.Value != null ? node4.Value : node4.Attributes[1].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out material.YieldStrength);
                                                     }
                                                     if (node4.Name.Equals("SIGXT"))
                                                     {
-                                                        double.TryParse(node4.Value != null ? node4.Value : node4.Attributes[1].Value, out material.UltimateStrength);
+                                                        double.TryParse(node4.Value != null ? node4.Value : node4.Attributes[1].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out material.UltimateStrength);
                                                     }
                                                     if (node4.Name.Equals("DENS"))
                                                     {
-                                                        double.TryParse(node4.Value != null ? node4.Value : node4.Attributes[1].Value, out material.Density);
+                                                        double.TryParse(node4.Value != null ? node4.Value : node4.Attributes[1].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out material.Density);
                                                     }
 
                                                 }

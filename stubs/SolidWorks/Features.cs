@@ -155,6 +155,7 @@ namespace SolidWorks.Interop.sldworks
     public interface IStructuralMemberFeatureData
     {
         bool AccessSelections(object TopDoc, object Component);
+        void ReleaseSelectionAccess();
         string WeldmentProfilePath { get; }
     }
 
@@ -163,6 +164,9 @@ namespace SolidWorks.Interop.sldworks
         internal StructuralMemberFeatureData(string profilePath) { WeldmentProfilePath = profilePath; }
 
         public bool AccessSelections(object TopDoc, object Component) => TopDoc is ModelDoc2;
+
+        /// <summary>The stand-in does not roll the model back for AccessSelections: nothing to give back.</summary>
+        public void ReleaseSelectionAccess() { }
 
         public string WeldmentProfilePath { get; }
     }

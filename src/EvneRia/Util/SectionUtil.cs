@@ -145,9 +145,11 @@ namespace EvneRia.Util
                 if (ReferenceEquals(bodies, null)) continue;
 
                 string featureName = GetResolvedProfileName(modelDoc2, feature);
+                string folderName = feature.Name.IndexOf("<") != -1 ? feature.Name.Substring(0, feature.Name.IndexOf("<")) : feature.Name;
 
                 int sectionId = 0;
-                if (featureName != null && sectionData.MatchedNameDict.TryGetValue(featureName, out var profilePath))
+                if ((featureName != null && sectionData.MatchedNameDict.TryGetValue(featureName, out var profilePath))
+                    || sectionData.MatchedNameDict.TryGetValue(folderName, out profilePath))
                 {
 
                     string resolvedProfileName = profilePath.Item2;
@@ -239,21 +241,21 @@ namespace EvneRia.Util
                                     if (dimsinfoListNew == null)
                                     {
                                         dimsinfoListNew = new Dictionary<string, DimensionInfo>();
-                                        dimsinfoListNew.Add(sectionName, dimsInfo);
+                                        dimsinfoListNew[sectionName] = dimsInfo;
                                     }
                                     else
                                     {
-                                        dimsinfoListNew.Add(sectionName, dimsInfo);
+                                        dimsinfoListNew[sectionName] = dimsInfo;
                                     }
 
-                                    matchedNameDict.Add(sectionName, (swProfilePath, sectionName));
+                                    matchedNameDict[sectionName] = (swProfilePath, sectionName);
                                     sectionData.DimsInfoDict = dimsinfoListNew;
 
                                 }
                                 else
                                 {
 
-                                    if (matchedSectionName == null)
+                                    if (string.IsNullOrEmpty(matchedSectionName))
                                     {
                                         missedNameList.Add(sectionName);
                                     }
@@ -264,8 +266,8 @@ namespace EvneRia.Util
                                         {
                                             if (sectionData.DimsInfoDict == null) sectionData.DimsInfoDict = new Dictionary<string, DimensionInfo>();
 
-                                            sectionData.DimsInfoDict.Add(sectionName, dimsInfo);
-                                            matchedNameDict.Add(sectionName, (swProfilePath, sectionName));
+                                            sectionData.DimsInfoDict[sectionName] = dimsInfo;
+                                            matchedNameDict[sectionName] = (swProfilePath, sectionName);
                                         }
 
                                         missedNameList.Add(sectionName + " : Profile Not Supported. We only Support USA,AUS,BSI,Canada at the moment.");
@@ -285,8 +287,8 @@ namespace EvneRia.Util
                                 if (dimsInfo != null)
                                 {
                                     if (sectionData.DimsInfoDict == null) sectionData.DimsInfoDict = new Dictionary<string, DimensionInfo>();
-                                    sectionData.DimsInfoDict.Add(sectionName, dimsInfo);
-                                    matchedNameDict.Add(sectionName, (swProfilePath, sectionName));
+                                    sectionData.DimsInfoDict[sectionName] = dimsInfo;
+                                    matchedNameDict[sectionName] = (swProfilePath, sectionName);
                                 }
 
 
@@ -295,17 +297,18 @@ namespace EvneRia.Util
                             }
                             else
                             {
-                                matchedNameDict.Add(sectionName, (swProfilePath, result.MatchedSectionType + "::" + result.OriginalProfile + "::" + result.SectionName + "::" + matchedSectionName));
+                                matchedNameDict[sectionName] = (swProfilePath, result.MatchedSectionType + "::" + result.OriginalProfile + "::" + result.SectionName + "::" + matchedSectionName);
                             }
 
                             checkedWeldmentProfileList.Add(swProfilePath);
                         }
 
+                        structuralMemberDefinition.ReleaseSelectionAccess();
                     }
                 }
             }
 
-            for (; featA != null; featA = (Feature)featA.GetNextFeature())
+            for (; featA != null; featA = (Feature)(featA.GetFirstSubFeature() ?? featA.GetNextSubFeature() ?? (featA.GetOwnerFeature() ?? featA).GetNextFeature()))
             {
                 if (!list.Contains(featA.GetTypeName2()))
                 {
@@ -523,9 +526,14 @@ namespace EvneRia.Util
                 Marshal.QueryInterface(iunknown, ref guid, out tmp);
 
                 if (tmp != IntPtr.Zero)
+                {
+                    Marshal.Release(tmp);
+                    Marshal.Release(iunknown);
                     return type;
+                }
             }
 
+            Marshal.Release(iunknown);
             return null;
         }
         public static string GetResolvedProfileName(ModelDoc2 model, Feature cutListFeat)
@@ -552,6 +560,16 @@ namespace EvneRia.Util
                 return 0;
 
             string normalized = resolvedProfileName.Trim().ToLowerInvariant();
+
+            // 0) the designation itself (the part after the last "::")
+            string designation = normalized.Split(new[] { "::" }, StringSplitOptions.None).Last();
+            foreach (var kvp in sectionData.SectionNameToId)
+            {
+                if (kvp.Key.ToLowerInvariant() == designation)
+                {
+                    return kvp.Value;
+                }
+            }
 
             // 1) nejlepší: obsahový import (i když jsou písmena těsně vedle sebe)
             foreach (var kvp in sectionData.SectionNameToId)

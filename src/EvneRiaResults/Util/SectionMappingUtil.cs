@@ -42,39 +42,31 @@ namespace EvneRia.Util
 
                         if (string.IsNullOrEmpty(sectionDesc))
                         {
-                            feature = feature.GetNextFeature() as Feature;
+                            feature = (feature.GetFirstSubFeature() ?? feature.GetNextSubFeature() ?? (feature.GetOwnerFeature() ?? feature).GetNextFeature()) as Feature;
                             continue;
                         }
 
-                        // --- Find SolidBodyFolder child to get body names ---
-                        Feature subFeature = feature.GetFirstSubFeature() as Feature;
-                        while (subFeature != null)
+                        // --- The CutList folder itself holds the bodies ---
+                        var bodyFolder = feature.GetSpecificFeature2() as BodyFolder;
+
+                        if (bodyFolder != null)
                         {
-                            if (subFeature.GetTypeName2() == "SolidBodyFolder")
+                            object[] bodies = bodyFolder.GetBodies() as object[];
+
+                            if (bodies != null)
                             {
-                                var bodyFolder = subFeature.GetSpecificFeature2() as BodyFolder;
-
-                                if (bodyFolder != null)
+                                foreach (Body2 body in bodies)
                                 {
-                                    object[] bodies = bodyFolder.GetBodies() as object[];
-
-                                    if (bodies != null)
+                                    if (body != null && !bodyToSectionName.ContainsKey(body.Name))
                                     {
-                                        foreach (Body2 body in bodies)
-                                        {
-                                            if (body != null && !bodyToSectionName.ContainsKey(body.Name))
-                                            {
-                                                bodyToSectionName[body.Name] = sectionDesc;
-                                            }
-                                        }
+                                        bodyToSectionName[body.Name] = sectionDesc;
                                     }
                                 }
                             }
-                            subFeature = subFeature.GetNextSubFeature() as Feature;
                         }
                     }
                 }
-                feature = feature.GetNextFeature() as Feature;
+                feature = (feature.GetFirstSubFeature() ?? feature.GetNextSubFeature() ?? (feature.GetOwnerFeature() ?? feature).GetNextFeature()) as Feature;
             }
 
             return bodyToSectionName;

@@ -60,6 +60,8 @@ namespace EvneRia.Util
                             _featureToSectionMap[sub.Name] = sectionId;
                             sub = sub.GetNextSubFeature() as Feature;
                         }
+
+                        smfd.ReleaseSelectionAccess();
                     }
                 }
                 feature = feature.GetNextFeature() as Feature;
@@ -92,7 +94,7 @@ namespace EvneRia.Util
                         }
                     }
                 }
-                feature = feature.GetNextFeature() as Feature;
+                feature = (feature.GetFirstSubFeature() ?? feature.GetNextSubFeature() ?? (feature.GetOwnerFeature() ?? feature).GetNextFeature()) as Feature;
             }
         }
         // Pass 3: fallback → match by body name key first, then by features
@@ -253,7 +255,7 @@ namespace EvneRia.Util
             var bodies = partDoc2?.GetBodies2(
                 (int)swBodyType_e.swSolidBody, true) as object[];
 
-            if (bodies == null) return 1;
+            if (bodies == null) return 0;
 
             // Find the closest body to this member's geometry
             IBody2 closestBody = null;
