@@ -254,5 +254,19 @@ namespace EvneRia.Tests
                 if (OnArc(a) != OnArc(b)) Assert.Equal(3, at[OnArc(a) ? b : a][1]);   // only the post leaves the arc
             }
         }
+
+        [Fact]
+        public void A_cut_list_described_by_its_profile_file_name_gives_the_library_section()
+        {
+            using (var dialogs = new DialogWatcher())
+            {
+                Ui.Run(new ExportCommand().ExportModelToSkyCiv(Models.Open(m => Profile(m, "ansi inch", "c channel", "3 x 5.0"))));
+                Assert.Empty(dialogs.Dialogs);
+            }
+
+            JObject model = Saved;
+            JObject beam = MemberBetween(model, Node(model, 0, 4, 0), Node(model, 6, 4, 0));
+            Assert.Equal("C3x5", (string)model["sections"][(string)beam["section_id"]]["load_section"][3]);
+        }
     }
 }

@@ -162,7 +162,7 @@ namespace EvneRia.Util
                                   StringComparison.OrdinalIgnoreCase))
                 {
                     var matched = sectionData.sectionsDict
-                        .FirstOrDefault(s => string.Equals(s.Value.Name, kvp.Value.Item2,
+                        .FirstOrDefault(s => string.Equals(s.Value.Name, kvp.Value.Item2?.Split(new[] { "::" }, StringSplitOptions.None).Last(),
                                                            StringComparison.OrdinalIgnoreCase));
                     if (!matched.Equals(default(KeyValuePair<int, Section>)))
                         return matched.Key;
