@@ -6,6 +6,7 @@ using EvneRia.Models;
 using EvneRia.Services;
 using Newtonsoft.Json.Linq;
 using SkyCivApi;
+using SolidWorks.Interop.sldworks;
 using Xunit;
 
 namespace EvneRia.Tests
@@ -69,11 +70,14 @@ namespace EvneRia.Tests
         [Fact]
         public void Export_saves_the_frame_in_SkyCiv_and_opens_the_link()
         {
+            SldWorks sw = Models.Open();
             using (var dialogs = new DialogWatcher())
             {
-                Ui.Run(new ExportCommand().ExportModelToSkyCiv(Models.Open()));
+                Ui.Run(new ExportCommand().ExportModelToSkyCiv(sw));
                 Assert.Empty(dialogs.Dialogs);
             }
+            // Each structural member's definition is given back after its profile is read
+            Assert.Equal(0, ((ModelDoc2)sw.ActiveDoc).SelectionAccesses);
 
             JObject model = Saved;
             Assert.Equal("m", (string)model["settings"]["units"]["length"]);

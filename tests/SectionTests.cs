@@ -40,6 +40,7 @@ namespace EvneRia.Tests
             Assert.Equal(materials.Single(x => x.Value == steel).Key, section.MaterialId);
             Assert.Empty(sections.MissedNameList);
         }
+
         private static SectionData Sections(SldWorks sw)
         {
             Dictionary<int, Material> materials = MaterialUtil.GetMaterials(sw, (ModelDoc2)sw.ActiveDoc, null);

@@ -48,6 +48,9 @@ namespace SolidWorks.Interop.sldworks
         public object ActiveView => _view;
 
         public object GetUserUnit(int UnitType) => UnitType == (int)swUserUnitsType_e.swLengthUnit ? _lengthUnit : null;
+
+        /// <summary>Accesses to feature definitions' selections not yet released, the model staying rolled back meanwhile (the stand-in's own, for a host to look at).</summary>
+        public int SelectionAccesses { get; internal set; }
     }
 
     public interface IPartDoc

@@ -163,10 +163,21 @@ namespace SolidWorks.Interop.sldworks
     {
         internal StructuralMemberFeatureData(string profilePath) { WeldmentProfilePath = profilePath; }
 
-        public bool AccessSelections(object TopDoc, object Component) => TopDoc is ModelDoc2;
+        private ModelDoc2 _accessedIn;
 
-        /// <summary>The stand-in does not roll the model back for AccessSelections: nothing to give back.</summary>
-        public void ReleaseSelectionAccess() { }
+        /// <summary>Rolls the document back for this definition's selections until ReleaseSelectionAccess.</summary>
+        public bool AccessSelections(object TopDoc, object Component)
+        {
+            _accessedIn = TopDoc as ModelDoc2;
+            if (_accessedIn != null) _accessedIn.SelectionAccesses++;
+            return _accessedIn != null;
+        }
+
+        public void ReleaseSelectionAccess()
+        {
+            if (_accessedIn != null) _accessedIn.SelectionAccesses--;
+            _accessedIn = null;
+        }
 
         public string WeldmentProfilePath { get; }
     }

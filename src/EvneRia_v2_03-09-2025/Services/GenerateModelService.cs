@@ -882,6 +882,7 @@ namespace EvneRia.Services
                         // Get profile path and resolve corresponding section
                         string profilePath = weldDef.WeldmentProfilePath;
                         currentSectionId = ResolveSectionIdFromProfilePath(profilePath, sectionData);
+                        weldDef.ReleaseSelectionAccess();
                     }
 
                     else
@@ -1247,6 +1248,7 @@ namespace EvneRia.Services
                         // Get profile path and resolve corresponding section
                         string profilePath = weldDef.WeldmentProfilePath;
                         currentSectionId = ResolveSectionIdFromProfilePath(profilePath, sectionData);
+                        weldDef.ReleaseSelectionAccess();
                     }
 
                     else
