@@ -1,7 +1,9 @@
 using System;
 using System.Drawing;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using EvneRia.Commands;
 using EvneRia.Forms;
@@ -70,6 +72,24 @@ namespace EvneRia.Tests
             Click(form, "cancelButton");
             Assert.False(form.Visible);
             Assert.Equal("form-user", SolidworksApp.box_settings.username);
+        }
+
+        [Fact]
+        public void Settings_are_read_and_written_alike_where_the_decimal_separator_is_a_comma()
+        {
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                SettingsForm form = OpenSettings();
+                Assert.Equal(0.04, SolidworksApp.box_settings.node_tol);
+                Click(form, "saveButton");
+                Assert.Equal("0.02", (string)JObject.Parse(File.ReadAllText(Models.SettingsFile))["snap_tol"]);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
 
         [Fact]

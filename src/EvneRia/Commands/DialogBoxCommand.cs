@@ -4,6 +4,7 @@ using EvneRia.Forms;
 using EvneRia.Models;
 using SolidWorks.Interop.sldworks;
 using System;
+using System.Globalization;
 using System.IO;
 using System.Reflection;
 
@@ -33,9 +34,9 @@ namespace EvneRia.Commands
                     SolidworksApp.box_settings.token_ID = json["token_ID"].Value;
                     SolidworksApp.box_settings.vertical_axis = json["vertical_axis"].Value;
                     dynamic node_tol = json["node_tol"] != null ? json["node_tol"].Value : "0.05";
-                    SolidworksApp.box_settings.node_tol = double.Parse(node_tol);
+                    SolidworksApp.box_settings.node_tol = double.Parse(node_tol, CultureInfo.InvariantCulture);
                     dynamic snap_tol = json["snap_tol"] != null ? json["snap_tol"].Value : "0.01";
-                    SolidworksApp.box_settings.snap_tol = double.Parse(snap_tol);
+                    SolidworksApp.box_settings.snap_tol = double.Parse(snap_tol, CultureInfo.InvariantCulture);
                 }
             } catch (Exception ex)
             {

@@ -4,6 +4,7 @@ using Microsoft.CSharp.RuntimeBinder;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 
 namespace EvneRia.Models
@@ -52,10 +53,10 @@ namespace EvneRia.Models
                     box_settings.vertical_axis = loaded_config["vertical_axis"].Value;
 
                     dynamic _tmp_node_tol = (loaded_config["node_tol"] != null) ? loaded_config["node_tol"].Value : "0.05";
-                    box_settings.node_tol = double.Parse(_tmp_node_tol);
+                    box_settings.node_tol = double.Parse(_tmp_node_tol, CultureInfo.InvariantCulture);
 
                     dynamic _tmp_snap_tol = (loaded_config["snap_tol"] != null) ? loaded_config["snap_tol"].Value : "0.01";
-                    box_settings.snap_tol = double.Parse(_tmp_snap_tol);
+                    box_settings.snap_tol = double.Parse(_tmp_snap_tol, CultureInfo.InvariantCulture);
                 }
                 else
                 {
@@ -82,8 +83,8 @@ namespace EvneRia.Models
                 {"filepath", box_settings.filepath},
                 {"repair_model", "false"},
                 {"vertical_axis", box_settings.vertical_axis},
-                {"node_tol", box_settings.node_tol.ToString()},
-                {"snap_tol", box_settings.snap_tol.ToString()}
+                {"node_tol", box_settings.node_tol.ToString(CultureInfo.InvariantCulture)},
+                {"snap_tol", box_settings.snap_tol.ToString(CultureInfo.InvariantCulture)}
             };
                 File.WriteAllText(settings_path + "config.json", JsonConvert.SerializeObject(config_to_save));
                 Services.LoggerService.Info("SeldeZa Add-in shut down; settings saved.");
