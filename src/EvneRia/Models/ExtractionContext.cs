@@ -21,8 +21,8 @@ namespace EvneRia.Models
         public List<Member> MemberList { get; } = new List<Member>();
         public HashSet<string> MemberHash { get; } = new HashSet<string>();
 
-        /// <summary>Origin + normal (plus a third slot) per anchor plate.</summary>
-        public List<(double[] Origin, double[] Normal, int Unused)> AnchorPlates { get; } =
+        /// <summary>Bounding box, centroid and centroid node ID per anchor plate.</summary>
+        public List<(double[] Box, double[] Centroid, int CentroidId)> AnchorPlates { get; } =
             new List<(double[], double[], int)>();
 
         /// <summary>Next free node ID.</summary>
@@ -37,7 +37,7 @@ namespace EvneRia.Models
             Dictionary<string, int> coordKeyToId,
             List<Member> memberList,
             HashSet<string> memberHash,
-            List<(double[] Origin, double[] Normal, int Unused)> anchorPlates)
+            List<(double[] Box, double[] Centroid, int CentroidId)> anchorPlates)
         {
             NodeID = startingId;
             NodeDict = nodeDict;

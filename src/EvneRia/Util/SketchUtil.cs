@@ -14,7 +14,7 @@ namespace EvneRia.Util
         public static Dictionary<int, Node> NodeDict = null;
         public static List<Member> MemberList = null;
         public static Dictionary<string, int> CoordKeyToId = null; // Reverse lookup
-        public static List<(double[] min, double[] centroid, int sectionId)> _anchorPlates; // pre-computed geometry
+        public static List<(double[] box, double[] centroid, int centroidId)> _anchorPlates; // pre-computed geometry
         public static ExtractionContext _extractionContext;
 
         public static List<Feature> GetAllFeaturesByType(ModelDoc2 model, string TypeName, bool OwnerFeature = false)
@@ -31,7 +31,7 @@ namespace EvneRia.Util
             if (model is AssemblyDoc)
             {
                 //Get the root component in the assembly
-                Configuration swConfig = (Configuration)model.ConfigurationManager.ActiveConfiguration;
+                Configuration swConfig = model.ConfigurationManager.ActiveConfiguration;
                 Component2 rootComponent = swConfig.GetRootComponent3(true);
                 TraverseComponent(TypeName, OwnerFeature, feats, rootComponent);
             }
@@ -151,7 +151,7 @@ namespace EvneRia.Util
                 AddToFeatureList(swFeat, typeName, feats, OwnerFeature);
 
                 //get the first subfeature
-                swSubFeat = (Feature)swFeat.IGetFirstSubFeature();
+                swSubFeat = swFeat.IGetFirstSubFeature();
 
                 //Begin main subfeature loop
                 while ((swSubFeat != null))
@@ -159,7 +159,7 @@ namespace EvneRia.Util
                     AddToFeatureList(swSubFeat, typeName, feats, OwnerFeature);
 
                     //get the first subfeature
-                    swSubSubFeat = (Feature)swSubFeat.IGetFirstSubFeature();
+                    swSubSubFeat = swSubFeat.IGetFirstSubFeature();
 
                     //Begin main subfeature loop
                     while ((swSubSubFeat != null))
@@ -167,27 +167,27 @@ namespace EvneRia.Util
                         AddToFeatureList(swSubSubFeat, typeName, feats, OwnerFeature);
 
                         //get the first subfeature
-                        swSubSubSubFeat = (Feature)swSubSubFeat.IGetFirstSubFeature();
+                        swSubSubSubFeat = swSubSubFeat.IGetFirstSubFeature();
 
                         while ((swSubSubSubFeat != null))
                         {
                             AddToFeatureList(swSubSubSubFeat, typeName, feats, OwnerFeature);
 
                             //cycle to next sub-sub-subfeature
-                            swSubSubSubFeat = (Feature)swSubSubSubFeat.IGetNextSubFeature();
+                            swSubSubSubFeat = swSubSubSubFeat.IGetNextSubFeature();
                         } //End Do While
 
                         //if swSubSubSubFeat is nothing, cycle to next swSubSubFeature
-                        swSubSubFeat = (Feature)swSubSubFeat.IGetNextSubFeature();
+                        swSubSubFeat = swSubSubFeat.IGetNextSubFeature();
                     }
 
                     //if swSubSubFeature is nothing, cycle to next swSubFeature
-                    swSubFeat = (Feature)swSubFeat.IGetNextSubFeature();
+                    swSubFeat = swSubFeat.IGetNextSubFeature();
                 }
 
                 //main feature cycle to next feature
                 //if swSubFeature is nothing, cycle to next swFeat
-                swFeat = (Feature)swFeat.IGetNextFeature();
+                swFeat = swFeat.IGetNextFeature();
             } //end main featureloop
         }
 
@@ -725,13 +725,13 @@ namespace EvneRia.Util
         }
 
         // Checks whether the point lies inside an anchor-plate bounding box.
-        private static bool IsInsideAnchor(double[] pt, List<(double[] min, double[] centroid, int sectionId)> plates, double tol = 0.0001)
+        private static bool IsInsideAnchor(double[] pt, List<(double[] box, double[] centroid, int centroidId)> plates, double tol = 0.0001)
         {
-            foreach (var (min, centroid, sectionId) in plates)
+            foreach (var (box, centroid, centroidId) in plates)
             {
-                if (pt[0] >= min[0] - tol && pt[0] <= min[3] + tol &&
-                    pt[1] >= min[1] - tol && pt[1] <= min[4] + tol &&
-                    pt[2] >= min[2] - tol && pt[2] <= min[5] + tol)
+                if (pt[0] >= box[0] - tol && pt[0] <= box[3] + tol &&
+                    pt[1] >= box[1] - tol && pt[1] <= box[4] + tol &&
+                    pt[2] >= box[2] - tol && pt[2] <= box[5] + tol)
                     return true;
             }
             return false;
@@ -739,9 +739,9 @@ namespace EvneRia.Util
 
         // Prevent new nodes from being created at a centroids.
         // Prevent new members from being created to or from an anchor via = IsCentroid
-        private static bool IsCentroid(double[] pt, List<(double[] min, double[] centroid, int sectionId)> plates, double tol = 0.000001)
+        private static bool IsCentroid(double[] pt, List<(double[] box, double[] centroid, int centroidId)> plates, double tol = 0.000001)
         {
-            foreach (var (min, centroid, sectionId) in plates)
+            foreach (var (box, centroid, centroidId) in plates)
             {
                 if (Math.Abs(pt[0] - centroid[0]) < tol &&
                     Math.Abs(pt[1] - centroid[1]) < tol &&
@@ -755,7 +755,7 @@ namespace EvneRia.Util
         {
             int closestId = -1;
             double minDist = double.MaxValue;
-            foreach (var (min, centroid, sectionId) in _extractionContext.AnchorPlates)
+            foreach (var (box, centroid, centroidId) in _extractionContext.AnchorPlates)
             {
                 string key = CoordKey(centroid[0], centroid[1], centroid[2]);
                 int nodeId;
