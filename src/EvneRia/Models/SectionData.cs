@@ -8,7 +8,7 @@ namespace EvneRia.Models
 {
     public class SectionData
     {
-        public List<Feature> custListFeatures { get; set; }
+        public List<Feature> cutListFeatures { get; set; }
 
         public Dictionary<string, int> SectionNameToId { get; set; } = new Dictionary<string, int>();
 

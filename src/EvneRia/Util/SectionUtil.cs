@@ -28,19 +28,19 @@ namespace EvneRia.Util
             Dictionary<int, Section> sectionsDict = new Dictionary<int, Section>();
             int sectionCounter = 0;
             
-            var custListFeatures = sectionData.custListFeatures;
+            var cutListFeatures = sectionData.cutListFeatures;
             var DimsInfoDict = sectionData.DimsInfoDict;
             var MatchedNameDict = sectionData.MatchedNameDict; 
             
-            for (int i = 0; i < custListFeatures.Count; i++)
+            for (int i = 0; i < cutListFeatures.Count; i++)
             {
                 Section section = null;
                 bool addSection = true;
                 string val_out, val_res;
                 bool pWasRes;
-                var customPropMgr= custListFeatures[i].CustomPropertyManager;
-                var sectionName = custListFeatures[i].Name.IndexOf("<") != -1 ? 
-                    custListFeatures[i].Name.Substring(0, custListFeatures[i].Name.IndexOf("<")) : custListFeatures[i].Name;
+                var customPropMgr= cutListFeatures[i].CustomPropertyManager;
+                var sectionName = cutListFeatures[i].Name.IndexOf("<") != -1 ? 
+                    cutListFeatures[i].Name.Substring(0, cutListFeatures[i].Name.IndexOf("<")) : cutListFeatures[i].Name;
                 if (MatchedNameDict.ContainsKey(sectionName))
                 {
                     Debug.Print("sectionName" + sectionName);
@@ -136,7 +136,7 @@ namespace EvneRia.Util
 
             var bodyToSectionId = new Dictionary<string, int>();
 
-            foreach (var feature in sectionData.custListFeatures)
+            foreach (var feature in sectionData.cutListFeatures)
             {
                 IBodyFolder bodyFolder = feature.GetSpecificFeature2() as IBodyFolder;
                 if (ReferenceEquals(bodyFolder, null)) continue;
@@ -176,7 +176,7 @@ namespace EvneRia.Util
         public SectionData GetCutLists(ModelDoc2 modelDoc2, ISldWorks app)
         {
             SectionData sectionData = new SectionData();
-            List<Feature> custListFeatures = new List<Feature>();
+            List<Feature> cutListFeatures = new List<Feature>();
             bool f1 = false;
             Dictionary<string, (string, string)> matchedNameDict = new Dictionary<string, (string, string)>();
             List<string> missedNameList = new List<string>();
@@ -225,31 +225,31 @@ namespace EvneRia.Util
                             var matchSectionHelper = new SolidWorksHelper(swProfilePath);
                             string matchedSectionName = "";
                             (string MatchedSectionType, string OriginalProfile, string SectionName) result = ("", "", "");
-                            var cSection = mapper.ClosestSection(matchSectionHelper, sectionName);
-                            matchedSectionName = cSection.SectionName;
-                            result = cSection.MatchInfo;
+                            var closestSection = mapper.ClosestSection(matchSectionHelper, sectionName);
+                            matchedSectionName = closestSection.SectionName;
+                            result = closestSection.MatchInfo;
 
                             if (matchedSectionName == null || matchedSectionName == "") // Maybe a shape with dims
                             {
-                                var myimaginaryProfile = pathTokens[pathTokens.Length - 2];
+                                var profileFolder = pathTokens[pathTokens.Length - 2];
                                 var file_region = matchSectionHelper._region;
                                 SectionHelper sectionHelper = SectionTypeFactory.GetSectionHelper(file_region, swProfilePath);
-                                var dimsInfo = sectionHelper.GetSectionWiseDims(sectionName, "", myimaginaryProfile);
+                                var dimsInfo = sectionHelper.GetSectionWiseDims(sectionName, "", profileFolder);
                                 if (dimsInfo != null)
                                 {
-                                    var dimsinfoListNew = sectionData.DimsInfoDict;
-                                    if (dimsinfoListNew == null)
+                                    var dimsInfoDict = sectionData.DimsInfoDict;
+                                    if (dimsInfoDict == null)
                                     {
-                                        dimsinfoListNew = new Dictionary<string, DimensionInfo>();
-                                        dimsinfoListNew[sectionName] = dimsInfo;
+                                        dimsInfoDict = new Dictionary<string, DimensionInfo>();
+                                        dimsInfoDict[sectionName] = dimsInfo;
                                     }
                                     else
                                     {
-                                        dimsinfoListNew[sectionName] = dimsInfo;
+                                        dimsInfoDict[sectionName] = dimsInfo;
                                     }
 
                                     matchedNameDict[sectionName] = (swProfilePath, sectionName);
-                                    sectionData.DimsInfoDict = dimsinfoListNew;
+                                    sectionData.DimsInfoDict = dimsInfoDict;
 
                                 }
                                 else
@@ -261,7 +261,7 @@ namespace EvneRia.Util
                                     }
                                     else if (matchedSectionName == "NotSupported")
                                     {
-                                        myimaginaryProfile = pathTokens[pathTokens.Length - 2];
+                                        profileFolder = pathTokens[pathTokens.Length - 2];
                                         if (dimsInfo != null)
                                         {
                                             if (sectionData.DimsInfoDict == null) sectionData.DimsInfoDict = new Dictionary<string, DimensionInfo>();
@@ -278,10 +278,10 @@ namespace EvneRia.Util
                             }
                             else if (matchedSectionName == "NotSupported")
                             {
-                                var myimaginaryProfile = pathTokens[pathTokens.Length - 2];
+                                var profileFolder = pathTokens[pathTokens.Length - 2];
                                 var file_region = matchSectionHelper._region;
                                 SectionHelper sectionHelper = SectionTypeFactory.GetSectionHelper(file_region, swProfilePath);
-                                var dimsInfo = sectionHelper.GetSectionWiseDims(sectionName, "", myimaginaryProfile);
+                                var dimsInfo = sectionHelper.GetSectionWiseDims(sectionName, "", profileFolder);
 
 
                                 if (dimsInfo != null)
@@ -322,7 +322,7 @@ namespace EvneRia.Util
 
                         f1 = true;
                     }
-                    custListFeatures.Add(featA);
+                    cutListFeatures.Add(featA);
 
                     // If it's the CutListFolder, we'll enumerate through it
                     object TmpVal = null;
@@ -346,7 +346,7 @@ namespace EvneRia.Util
                 }
             }
 
-            sectionData.custListFeatures = custListFeatures;
+            sectionData.cutListFeatures = cutListFeatures;
             sectionData.MatchedNameDict = matchedNameDict;
             sectionData.MissedNameList = missedNameList;
 
