@@ -41,7 +41,7 @@ namespace EvneRia.Services
 
             Curve[] curves = new Curve[1];
 
-            int viewsNumber = 0;
+            int nodeIdCounter = 0;
             List<Node> nodeList = new List<Node>();
             List<Member> memberList = new List<Member>();
             Dictionary<int, Material> materialDict = MaterialUtil.GetMaterials(App, model, solidBody);
@@ -51,11 +51,11 @@ namespace EvneRia.Services
             SketchManager swSkMgr = null;
             Sketch swSketch = null;
 
-            swSkMgr = (SketchManager)model.SketchManager;
-            ModelDocExtension skWdExt = (ModelDocExtension)model.Extension;
+            swSkMgr = model.SketchManager;
+            ModelDocExtension skWdExt = model.Extension;
 
             // get the active sketch
-            swSketch = (Sketch)((SketchManager)model.SketchManager).ActiveSketch;
+            swSketch = model.SketchManager.ActiveSketch;
 
             // Get unit system from SolidWorks
             var userUnit = (UserUnit)model.GetUserUnit((int)swUserUnitsType_e.swLengthUnit);
@@ -75,8 +75,8 @@ namespace EvneRia.Services
                 }
             }
 
-            List<Plate> plates = PlateUtil.GetPlates(model, viewsNumber, nodeDict, memberList);
-            viewsNumber = nodeDict.Count;
+            List<Plate> plates = PlateUtil.GetPlates(model, nodeIdCounter, nodeDict, memberList);
+            nodeIdCounter = nodeDict.Count;
 
             Dictionary<Edge, double> pEdgeLengths = new Dictionary<Edge, double>();
 
@@ -156,10 +156,10 @@ namespace EvneRia.Services
                             if (existingID == 0)
                             {
 
-                                viewsNumber++;
+                                nodeIdCounter++;
 
-                                tempNode = new Node(viewsNumber, nodeLocationStart.X, nodeLocationStart.Y, nodeLocationStart.Z);
-                                nodeDict.Add(viewsNumber, tempNode);
+                                tempNode = new Node(nodeIdCounter, nodeLocationStart.X, nodeLocationStart.Y, nodeLocationStart.Z);
+                                nodeDict.Add(nodeIdCounter, tempNode);
                             }
                             else
                             {
@@ -170,10 +170,10 @@ namespace EvneRia.Services
                             if (existingID == 0)
                             {
 
-                                viewsNumber++;
+                                nodeIdCounter++;
 
-                                tempNode2 = new Node(viewsNumber, nodeLocationEnd.X, nodeLocationEnd.Y, nodeLocationEnd.Z);
-                                nodeDict.Add(viewsNumber, tempNode2);
+                                tempNode2 = new Node(nodeIdCounter, nodeLocationEnd.X, nodeLocationEnd.Y, nodeLocationEnd.Z);
+                                nodeDict.Add(nodeIdCounter, tempNode2);
                             }
                             else
                             {
@@ -215,7 +215,7 @@ namespace EvneRia.Services
                         var xdiff = startPt.X - centerPt.X;
                         var ydiff = startPt.Y - centerPt.Y;
                         var zdiff = startPt.Z - centerPt.Z;
-                        double radius = (double)Math.Sqrt(xdiff * xdiff + ydiff * ydiff + zdiff * zdiff);
+                        double radius = Math.Sqrt(xdiff * xdiff + ydiff * ydiff + zdiff * zdiff);
 
                         // Filter points in nodeDictionary that are with (delta) of the radius,
                         Dictionary<int, Node> filteredNodeDict = new Dictionary<int, Node>();
@@ -246,12 +246,12 @@ namespace EvneRia.Services
                                 var curr = points.ElementAt(j);
                                 var existingID1 = (NodeUtil.GetExistingID(curr.X, curr.Y, curr.Z, nodeDict.Values.ToList()));
 
-                                Node nextt = null;
-                                nextt = points.ElementAt(j + 1);
-                                var existingID2 = (NodeUtil.GetExistingID(nextt.X, nextt.Y, nextt.Z, nodeDict.Values.ToList()));
+                                Node next = null;
+                                next = points.ElementAt(j + 1);
+                                var existingID2 = (NodeUtil.GetExistingID(next.X, next.Y, next.Z, nodeDict.Values.ToList()));
 
 
-                                Member circlemember = new Member(memberList.Count + 1, curr.Index, nextt.Index, 1)
+                                Member circlemember = new Member(memberList.Count + 1, curr.Index, next.Index, 1)
                                 {
                                     RotationAngle = 0
                                 };
@@ -333,11 +333,11 @@ namespace EvneRia.Services
                                                     if (existingID1 == 0)
                                                     {
 
-                                                        viewsNumber++;
+                                                        nodeIdCounter++;
 
-                                                        nodeID = viewsNumber;
+                                                        nodeID = nodeIdCounter;
 
-                                                        nodeDict.Add(viewsNumber, new Node(viewsNumber, startPt.X + patDistMulti.X, startPt.Y + patDistMulti.Y, startPt.Z + patDistMulti.Z));
+                                                        nodeDict.Add(nodeIdCounter, new Node(nodeIdCounter, startPt.X + patDistMulti.X, startPt.Y + patDistMulti.Y, startPt.Z + patDistMulti.Z));
                                                     }
                                                     else
                                                     {
@@ -378,11 +378,11 @@ namespace EvneRia.Services
                                                     if (existingID1 == 0)
                                                     {
 
-                                                        viewsNumber++;
+                                                        nodeIdCounter++;
 
-                                                        nodeID = viewsNumber;
+                                                        nodeID = nodeIdCounter;
 
-                                                        nodeDict.Add(viewsNumber, new Node(viewsNumber, endPt.X + patDistMulti.X, endPt.Y + patDistMulti.Y, endPt.Z + patDistMulti.Z));
+                                                        nodeDict.Add(nodeIdCounter, new Node(nodeIdCounter, endPt.X + patDistMulti.X, endPt.Y + patDistMulti.Y, endPt.Z + patDistMulti.Z));
                                                     }
                                                     else
                                                     {
@@ -512,9 +512,9 @@ namespace EvneRia.Services
                                                     var existingID1 = (NodeUtil.GetExistingID(productMat[0, 0], productMat[1, 0], productMat[2, 0], nodeDict.Values.ToList()));
                                                     if (existingID1 == 0)
                                                     {
-                                                        viewsNumber = viewsNumber + 1;
-                                                        nodeID = viewsNumber;
-                                                        nodeDict.Add(viewsNumber, new Node(viewsNumber, productMat[0, 0], productMat[1, 0], productMat[2, 0]));
+                                                        nodeIdCounter = nodeIdCounter + 1;
+                                                        nodeID = nodeIdCounter;
+                                                        nodeDict.Add(nodeIdCounter, new Node(nodeIdCounter, productMat[0, 0], productMat[1, 0], productMat[2, 0]));
                                                     }
                                                     else
                                                     {
@@ -541,9 +541,9 @@ namespace EvneRia.Services
                                                     var existingID1 = (NodeUtil.GetExistingID(productMat[0, 0], productMat[1, 0], productMat[2, 0], nodeDict.Values.ToList()));
                                                     if (existingID1 == 0)
                                                     {
-                                                        viewsNumber++;
-                                                        nodeID_1 = viewsNumber;
-                                                        nodeDict.Add(viewsNumber, new Node(viewsNumber, productMat[0, 0], productMat[1, 0], productMat[2, 0]));
+                                                        nodeIdCounter++;
+                                                        nodeID_1 = nodeIdCounter;
+                                                        nodeDict.Add(nodeIdCounter, new Node(nodeIdCounter, productMat[0, 0], productMat[1, 0], productMat[2, 0]));
                                                     }
                                                     else
                                                     {
@@ -605,7 +605,7 @@ namespace EvneRia.Services
             }
 
             SkyCivWebClient _APIService = new SkyCivWebClient("https://api.skyciv.com:8085/v3");
-            var model1 = new SkyCivModelObject(unit_system);
+            var skyCivModel = new SkyCivModelObject(unit_system);
 
             SectionData sectionData = SectionUtil.GetSections(model, App, ref materialDict);
             bool modelStatus = true;
@@ -644,14 +644,14 @@ namespace EvneRia.Services
                 // For geometry issues and validate 
                 var removedDuplicateNodes = NodeUtil.removeDuplicates(nodeDict.Values.ToList());
 
-                model1.Nodes = nodeDict;
-                model1.Members = memberList.ToDictionary(m => (int)m.Index, m => m);
-                model1.Materials = materialDict; ;
-                model1.Sections = sectionData.sectionsDict;
-                model1.Settings.VerticalAxis = SolidworksApp.box_settings.vertical_axis;
-                model1.Plates = plates.ToDictionary(p => Convert.ToInt32(p.Index), p => p);
-                model1.Settings.Units = new APIUnits(unit_system);
-                return model1;
+                skyCivModel.Nodes = nodeDict;
+                skyCivModel.Members = memberList.ToDictionary(m => m.Index, m => m);
+                skyCivModel.Materials = materialDict;
+                skyCivModel.Sections = sectionData.sectionsDict;
+                skyCivModel.Settings.VerticalAxis = SolidworksApp.box_settings.vertical_axis;
+                skyCivModel.Plates = plates.ToDictionary(p => p.Index, p => p);
+                skyCivModel.Settings.Units = new APIUnits(unit_system);
+                return skyCivModel;
             }
             else
             {
@@ -679,7 +679,7 @@ namespace EvneRia.Services
             string unit_system = "metric";
             if (userUnit != null && !userUnit.IsMetric()) unit_system = "imperial";
 
-            int viewsNumber = 0;
+            int nodeIdCounter = 0;
             double nodeTol = SolidworksApp.box_settings.node_tol;
             double snapTol = SolidworksApp.box_settings.snap_tol; // configurable
 
@@ -697,7 +697,7 @@ namespace EvneRia.Services
                 NodeDict,
                 MemberList,
                 sectionData,
-                ref viewsNumber);
+                ref nodeIdCounter);
 
             // 3) Collapse node clusters
             EvneRia.Util.NodeUtil.CollapseNodeClusters(NodeDict, MemberList, nodeTol);
@@ -718,7 +718,7 @@ namespace EvneRia.Services
                 .ToList();
 
             // 4) Plates
-            List<Plate> plates = PlateUtil.GetPlates(model, viewsNumber, NodeDict, MemberList);
+            List<Plate> plates = PlateUtil.GetPlates(model, nodeIdCounter, NodeDict, MemberList);
 
             if (sectionData.MissedNameList != null && sectionData.MissedNameList.Count > 0)
             {
@@ -795,18 +795,18 @@ namespace EvneRia.Services
                 p.nodes = p.nodes.Select(id => NodeDict.TryGetValue(id, out var n) && remap.TryGetValue($"{n.X:0.000000},{n.Y:0.000000},{n.Z:0.000000}", out int newId) ? newId : id).Distinct().ToArray();
 
             // Build and return final model
-            var model1 = new SkyCivModelObject(unit_system)
+            var skyCivModel = new SkyCivModelObject(unit_system)
             {
                 Nodes = cleanNodeDict,
                 Members = cleanMemberList.ToDictionary(m => m.Index, m => m),
                 Materials = materialDict,
                 Sections = sectionData.sectionsDict,
-                Plates = plates.ToDictionary(p => Convert.ToInt32(p.Index), p => p),
+                Plates = plates.ToDictionary(p => p.Index, p => p),
             };
-            model1.Settings.VerticalAxis = modelVerticalAxis;
-            model1.Settings.Units = new APIUnits(unit_system);
+            skyCivModel.Settings.VerticalAxis = modelVerticalAxis;
+            skyCivModel.Settings.Units = new APIUnits(unit_system);
 
-            return model1;
+            return skyCivModel;
         }
 
         /// <summary>
@@ -978,7 +978,7 @@ namespace EvneRia.Services
                                             var centerPt = new EvneRia.Models.XYZ(center[0], center[1], center[2]);
                                             // get radius
                                             double radius = arc.GetRadius();
-                                            List<SkyCivAPI.Models.Node> aNode = new List<SkyCivAPI.Models.Node>();
+                                            List<SkyCivAPI.Models.Node> arcNodes = new List<SkyCivAPI.Models.Node>();
                                             foreach (var vPt in pts)
                                             {
                                                 if (vPt is SolidWorks.Interop.sldworks.SketchPoint sp)
@@ -1002,21 +1002,21 @@ namespace EvneRia.Services
                                                         idA = NodeID;
                                                         coordKeyToId[localcoordKey] = idA;
                                                         nodeDict[idA] = new SkyCivAPI.Models.Node(idA, p0[0], p0[1], p0[2]);
-                                                        aNode.Add(new SkyCivAPI.Models.Node(idA, p0[0], p0[1], p0[2]));
+                                                        arcNodes.Add(new SkyCivAPI.Models.Node(idA, p0[0], p0[1], p0[2]));
                                                     }
                                                     else
                                                     {
                                                         SkyCivAPI.Models.Node localOut;
                                                         nodeDict.TryGetValue(idA, out localOut);
-                                                        aNode.Add(localOut);
+                                                        arcNodes.Add(localOut);
                                                     }
                                                 }
                                             }
                                             // angles about the center, in the arc's plane, from the first point
                                             EvneRia.Models.XYZ FromCenter(SkyCivAPI.Models.Node p) => new EvneRia.Models.XYZ(p.X - centerPt.X, p.Y - centerPt.Y, p.Z - centerPt.Z);
-                                            var refVec = aNode.Count > 0 ? FromCenter(aNode[0]) : null;
-                                            var normal = aNode.Select(p => EvneRia.Util.NodeUtil.Cross(refVec, FromCenter(p))).FirstOrDefault(v => EvneRia.Util.SketchUtil.Dot(v, v) > 1e-12) ?? new EvneRia.Models.XYZ(0, 0, 1);
-                                            aNode.Sort(new Comparison<SkyCivAPI.Models.Node>((a, b) =>
+                                            var refVec = arcNodes.Count > 0 ? FromCenter(arcNodes[0]) : null;
+                                            var normal = arcNodes.Select(p => EvneRia.Util.NodeUtil.Cross(refVec, FromCenter(p))).FirstOrDefault(v => EvneRia.Util.SketchUtil.Dot(v, v) > 1e-12) ?? new EvneRia.Models.XYZ(0, 0, 1);
+                                            arcNodes.Sort(new Comparison<SkyCivAPI.Models.Node>((a, b) =>
                                             {
                                                 double GetAngle(SkyCivAPI.Models.Node p)
                                                 {
@@ -1030,10 +1030,10 @@ namespace EvneRia.Services
                                             }));
 
                                             // Add members by looping through sorted list
-                                            for (int x = 0; x < aNode.Count; x++)
+                                            for (int x = 0; x < arcNodes.Count; x++)
                                             {
-                                                int currentNodeID = aNode[x].Index;
-                                                int nextNodeID = aNode[(x + 1) % aNode.Count].Index;
+                                                int currentNodeID = arcNodes[x].Index;
+                                                int nextNodeID = arcNodes[(x + 1) % arcNodes.Count].Index;
 
                                                 string edgeKey = (currentNodeID < nextNodeID)
                                                     ? $"{currentNodeID}-{nextNodeID}"
@@ -1161,7 +1161,7 @@ namespace EvneRia.Services
                                     var centerPt = new EvneRia.Models.XYZ(center[0], center[1], center[2]);
                                     // get radius
                                     double radius = arc.GetRadius();
-                                    List<SkyCivAPI.Models.Node> aNode = new List<SkyCivAPI.Models.Node>();
+                                    List<SkyCivAPI.Models.Node> arcNodes = new List<SkyCivAPI.Models.Node>();
                                     foreach (var vPt in pts)
                                     {
                                         if (vPt is SolidWorks.Interop.sldworks.SketchPoint sp)
@@ -1185,21 +1185,21 @@ namespace EvneRia.Services
                                                 idA = NodeID;
                                                 coordKeyToId[localcoordKey] = idA;
                                                 nodeDict[idA] = new SkyCivAPI.Models.Node(idA, p0[0], p0[1], p0[2]);
-                                                aNode.Add(new SkyCivAPI.Models.Node(idA, p0[0], p0[1], p0[2]));
+                                                arcNodes.Add(new SkyCivAPI.Models.Node(idA, p0[0], p0[1], p0[2]));
                                             }
                                             else
                                             {
                                                 SkyCivAPI.Models.Node localOut;
                                                 nodeDict.TryGetValue(idA, out localOut);
-                                                aNode.Add(localOut);
+                                                arcNodes.Add(localOut);
                                             }
                                         }
                                     }
                                     // angles about the center, in the arc's plane, from the first point
                                     EvneRia.Models.XYZ FromCenter(SkyCivAPI.Models.Node p) => new EvneRia.Models.XYZ(p.X - centerPt.X, p.Y - centerPt.Y, p.Z - centerPt.Z);
-                                    var refVec = aNode.Count > 0 ? FromCenter(aNode[0]) : null;
-                                    var normal = aNode.Select(p => EvneRia.Util.NodeUtil.Cross(refVec, FromCenter(p))).FirstOrDefault(v => EvneRia.Util.SketchUtil.Dot(v, v) > 1e-12) ?? new EvneRia.Models.XYZ(0, 0, 1);
-                                    aNode.Sort(new Comparison<SkyCivAPI.Models.Node>((a, b) =>
+                                    var refVec = arcNodes.Count > 0 ? FromCenter(arcNodes[0]) : null;
+                                    var normal = arcNodes.Select(p => EvneRia.Util.NodeUtil.Cross(refVec, FromCenter(p))).FirstOrDefault(v => EvneRia.Util.SketchUtil.Dot(v, v) > 1e-12) ?? new EvneRia.Models.XYZ(0, 0, 1);
+                                    arcNodes.Sort(new Comparison<SkyCivAPI.Models.Node>((a, b) =>
                                     {
                                         double GetAngle(SkyCivAPI.Models.Node p)
                                         {
@@ -1213,10 +1213,10 @@ namespace EvneRia.Services
                                     }));
 
                                     // Add members by looping through sorted list
-                                    for (int i = 0; i < aNode.Count; i++)
+                                    for (int i = 0; i < arcNodes.Count; i++)
                                     {
-                                        int currentNodeID = aNode[i].Index;
-                                        int nextNodeID = aNode[(i + 1) % aNode.Count].Index;
+                                        int currentNodeID = arcNodes[i].Index;
+                                        int nextNodeID = arcNodes[(i + 1) % arcNodes.Count].Index;
 
                                         string edgeKey = (currentNodeID < nextNodeID)
                                             ? $"{currentNodeID}-{nextNodeID}"
@@ -1261,10 +1261,10 @@ namespace EvneRia.Services
                     {
                         foreach (SolidWorks.Interop.sldworks.IBody2 vLpat in bodies)
                         {
-                            string nname = (vLpat as SolidWorks.Interop.sldworks.IBody2).Name;
-                            if (nname.Contains(feature.Name))
+                            string bodyName = vLpat.Name;
+                            if (bodyName.Contains(feature.Name))
                             {
-                                var patEdgeArr = (vLpat as SolidWorks.Interop.sldworks.IBody2).GetEdges() as object[];
+                                var patEdgeArr = vLpat.GetEdges() as object[];
                                 if (patEdgeArr != null)
                                 {
                                     foreach (SolidWorks.Interop.sldworks.IEdge vEdge in patEdgeArr)

@@ -206,7 +206,6 @@ namespace EvneRia.Util
         {
             // 复制一份节点坐标列表以变异 nodeDict
             var simpleNodes = nodeDict.Values
-                                      // 添加 C# 7 Tuple 支持
                                       .Select(n => (n.Index, n.X, n.Y, n.Z))
                                       .ToList();
 
@@ -255,7 +254,7 @@ namespace EvneRia.Util
                 if (idMap.TryGetValue(m.NodeA, out int newA)) m.NodeA = newA;
                 if (idMap.TryGetValue(m.NodeB, out int newB)) m.NodeB = newB;
             }
-            // ---------- ❶ MASTER‑ONLY NODE DICT ----------
+            // ---------- MASTER‑ONLY NODE DICT ----------
             // 只保留那些 Key（节点 ID）出现在 idMap.Values（即所有 master ID）里的 Node
             var masterNodeIds = new HashSet<int>(idMap.Values);
             var masterOnlyNodes = nodeDict
@@ -281,7 +280,7 @@ namespace EvneRia.Util
             double b = firstNodePoint.Y - secondNodePoint.Y;
             double c = firstNodePoint.Z - secondNodePoint.Z;
 
-            double distance = (double)Math.Sqrt(a * a + b * b + c * c);
+            double distance = Math.Sqrt(a * a + b * b + c * c);
             return distance;
         }
 
@@ -396,10 +395,10 @@ namespace EvneRia.Util
             int currentId = 1;
             foreach (var kvp in originalNodeDict)
             {
-                var n = kvp.Value;                                                           // ① 明确 n 的类型
-                string posKey = $"{n.X:0.000000},{n.Y:0.000000},{n.Z:0.000000}";  // ② 构造唯一 Key
+                var n = kvp.Value;
+                string posKey = $"{n.X:0.000000},{n.Y:0.000000},{n.Z:0.000000}";  // 构造唯一 Key
 
-                if (!positionToNewId.ContainsKey(posKey))                                  // ③ 用 ContainsKey 检测
+                if (!positionToNewId.ContainsKey(posKey))                                  // 用 ContainsKey 检测
                 {
                     n.Index = currentId;
                     cleanDict[currentId] = n;
