@@ -21,24 +21,24 @@ namespace EvneRia.Util
             if (modelDoc2.GetType() == ((int)swDocumentTypes_e.swDocPART))//if it is a swPart
             {
                 PartDoc modelPart = (PartDoc)modelDoc2;
-                object[] partBodies = (object[])modelPart.GetBodies2(-1, false);
+                object[] partBodies = (object[])modelPart.GetBodies2((int)swBodyType_e.swAllBodies, false);
                 if (partBodies != null)
                 {
 
                     for (int i = 0; i < partBodies.Length; i++)
                     {
-                        string materialNameValue = "";
+                        string materialDatabase = "";
                         swBody = (Body2)partBodies[i];
 
-                        String matDB = swBody.GetMaterialIdName2();   //this worked to return materialname
+                        String materialIdName = swBody.GetMaterialIdName2();   //this worked to return materialname
                         String materialName = "";
 
-                        if (matDB != null && !"".Equals(matDB))
+                        if (materialIdName != null && !"".Equals(materialIdName))
                         {
-                            materialName = matDB.Split('|')[1];
-                            materialNameValue = matDB.Split('|')[0];
+                            materialName = materialIdName.Split('|')[1];
+                            materialDatabase = materialIdName.Split('|')[0];
 
-                            var material = ReadMaterialDatabase(App, uniqueMaterials.Count + 1, materialName, materialNameValue);
+                            var material = ReadMaterialDatabase(App, uniqueMaterials.Count + 1, materialName, materialDatabase);
 
                             if (material != null)
                             {
@@ -69,13 +69,13 @@ namespace EvneRia.Util
         public static Material ReadMaterialDatabase(ISldWorks App, int materialIndex, String materialName, String materialDB)
         {
             XmlDocument doc = new XmlDocument();
-            var materailFileLoc = App.GetExecutablePath() + @"\lang\english\sldmaterials\" + materialDB.ToLower() + ".sldmat";
+            var materialFileLoc = App.GetExecutablePath() + @"\lang\english\sldmaterials\" + materialDB.ToLower() + ".sldmat";
 
-            bool isExist = System.IO.File.Exists(materailFileLoc);
+            bool isExist = System.IO.File.Exists(materialFileLoc);
             Material material = null;
             if (isExist)
             {
-                doc.Load(materailFileLoc);
+                doc.Load(materialFileLoc);
                 XmlElement root = doc.DocumentElement;
                 XmlNodeList list = root.ChildNodes;
                 material = new Material(materialIndex, materialName);
@@ -84,48 +84,48 @@ namespace EvneRia.Util
                     if (node.Name.Equals("classification"))
                     {
                         XmlAttributeCollection attr = node.Attributes;
-                        XmlNode node1 = attr.GetNamedItem("name");
-                        XmlNodeList material1 = node.ChildNodes;
-                        foreach (XmlNode node2 in material1)
+                        XmlNode classificationName = attr.GetNamedItem("name");
+                        XmlNodeList classificationChildren = node.ChildNodes;
+                        foreach (XmlNode materialNode in classificationChildren)
                         {
-                            if (node2.Name.Equals("material"))
+                            if (materialNode.Name.Equals("material"))
                             {
-                                var matClass = GetMaterialClass(node1.Value, materialName);
-                                if (node2.Attributes.GetNamedItem("name")?.Value == materialName) material.Class = matClass;
-                                XmlAttributeCollection matAttr = node2.Attributes;
-                                XmlNode node3 = matAttr.GetNamedItem("name");
-                                XmlNodeList materialprop = node3.ChildNodes;
+                                var matClass = GetMaterialClass(classificationName.Value, materialName);
+                                if (materialNode.Attributes.GetNamedItem("name")?.Value == materialName) material.Class = matClass;
+                                XmlAttributeCollection matAttr = materialNode.Attributes;
+                                XmlNode materialNameAttr = matAttr.GetNamedItem("name");
+                                XmlNodeList materialprop = materialNameAttr.ChildNodes;
                                 foreach (XmlNode prop1 in materialprop)
                                 {
-                                    if (node3.Value.Equals(materialName))
+                                    if (materialNameAttr.Value.Equals(materialName))
                                     {
-                                        XmlNodeList materialprop1 = node2.ChildNodes;
-                                        foreach (XmlNode prop2 in materialprop1)
+                                        XmlNodeList materialChildren = materialNode.ChildNodes;
+                                        foreach (XmlNode materialChild in materialChildren)
                                         {
-                                            if (prop2.Name.Equals("physicalproperties"))
+                                            if (materialChild.Name.Equals("physicalproperties"))
                                             {
-                                                XmlNodeList properties = prop2.ChildNodes;
-                                                foreach (XmlNode node4 in properties)
+                                                XmlNodeList properties = materialChild.ChildNodes;
+                                                foreach (XmlNode property in properties)
                                                 {
-                                                    if (node4.Name.Equals("EX"))
+                                                    if (property.Name.Equals("EX"))
                                                     {
-                                                        double.TryParse(node4.Value != null ? node4.Value : node4.Attributes[1].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out material.Elasticity_modulus);
+                                                        double.TryParse(property.Value != null ? property.Value : property.Attributes[1].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out material.Elasticity_modulus);
                                                     }
-                                                    if (node4.Name.Equals("NUXY"))
+                                                    if (property.Name.Equals("NUXY"))
                                                     {
-                                                        double.TryParse(node4.Value != null ? node4.Value : node4.Attributes[1].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out material.Poissons_ratio);
+                                                        double.TryParse(property.Value != null ? property.Value : property.Attributes[1].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out material.Poissons_ratio);
                                                     }
-                                                    if (node4.Name.Equals("SIGYLD"))
+                                                    if (property.Name.Equals("SIGYLD"))
                                                     {
-                                                        double.TryParse(node4.Value != null ? node4.Value : node4.Attributes[1].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out material.YieldStrength);
+                                                        double.TryParse(property.Value != null ? property.Value : property.Attributes[1].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out material.YieldStrength);
                                                     }
-                                                    if (node4.Name.Equals("SIGXT"))
+                                                    if (property.Name.Equals("SIGXT"))
                                                     {
-                                                        double.TryParse(node4.Value != null ? node4.Value : node4.Attributes[1].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out material.UltimateStrength);
+                                                        double.TryParse(property.Value != null ? property.Value : property.Attributes[1].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out material.UltimateStrength);
                                                     }
-                                                    if (node4.Name.Equals("DENS"))
+                                                    if (property.Name.Equals("DENS"))
                                                     {
-                                                        double.TryParse(node4.Value != null ? node4.Value : node4.Attributes[1].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out material.Density);
+                                                        double.TryParse(property.Value != null ? property.Value : property.Attributes[1].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out material.Density);
                                                     }
 
                                                 }

@@ -100,8 +100,8 @@ namespace EvneRia.Util
         // Pass 3: fallback → match by body name key first, then by features
         private static void BuildBodyInstanceMap(ModelDoc2 modelDoc2, SectionData sectionData)
         {
-            IPartDoc partDoc2 = modelDoc2 as IPartDoc;
-            var bodies = partDoc2?.GetBodies2(0, true) as object[];
+            IPartDoc partDoc = modelDoc2 as IPartDoc;
+            var bodies = partDoc?.GetBodies2((int)swBodyType_e.swSolidBody, true) as object[];
             if (bodies == null) return;
 
             foreach (IBody2 body in bodies)
@@ -200,8 +200,8 @@ namespace EvneRia.Util
             string bodyName = body.Name;
 
             // Match the body name against the section names
-            int featureId = FindSectionIdByName(bodyName, sectionData);
-            if (featureId > 0) return featureId;
+            int nameMatchId = FindSectionIdByName(bodyName, sectionData);
+            if (nameMatchId > 0) return nameMatchId;
 
             var features = body.GetFeatures() as object[];
             if (features != null)
@@ -251,8 +251,8 @@ namespace EvneRia.Util
             ModelDoc2 modelDoc2)
         {
             // Get all bodies in the document
-            IPartDoc partDoc2 = modelDoc2 as IPartDoc;
-            var bodies = partDoc2?.GetBodies2(
+            IPartDoc partDoc = modelDoc2 as IPartDoc;
+            var bodies = partDoc?.GetBodies2(
                 (int)swBodyType_e.swSolidBody, true) as object[];
 
             if (bodies == null) return 0;
