@@ -81,26 +81,26 @@ namespace EvneRia
             base.OnDisconnect();
         }
 
-        private async void OnButtonClick(Commands_e spaceClaimCommand)
+        private async void OnButtonClick(Commands_e command)
         {
             try
             {
-                switch (spaceClaimCommand)
+                switch (command)
                 {
                     case Commands_e.Export:
-                        var dialogBox = new ExportCommand();
-                        await dialogBox.ExportModelToSkyCiv(SwApp);
+                        var exportCommand = new ExportCommand();
+                        await exportCommand.ExportModelToSkyCiv(SwApp);
                         break;
 
                     case Commands_e.Settings:
-                        var setting = new DialogBoxCommand();
-                        setting.Execute(SwApp);
+                        var settingsCommand = new DialogBoxCommand();
+                        settingsCommand.Execute(SwApp);
                         break;
                 }
             }
             catch (Exception ex)
             {
-                PromptService.ShowErrorDialog($"SkyCiv '{spaceClaimCommand}' command failed.", ex);
+                PromptService.ShowErrorDialog($"SkyCiv '{command}' command failed.", ex);
             }
         }
     }

@@ -19,7 +19,6 @@ namespace EvneRia.Commands
             {
                 /* CONFIGURING THE API CORE SETTINGS */
                 // Obtain the add-in folder path
-                Assembly assembly = Assembly.GetExecutingAssembly();
                 string executingPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
                 if (!executingPath.EndsWith("\\")) executingPath += "\\";
                 SolidworksApp.settings_path = executingPath + "SkyCiv_settings\\";

@@ -29,16 +29,15 @@ namespace EvneRia.Models
             try
             {
                 Services.LoggerService.Info("SeldeZa Add-in starting up.");
-                System.Reflection.Assembly asm = System.Reflection.Assembly.GetExecutingAssembly();
-                string assembly_assemblypath = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
-                if (!assembly_assemblypath.EndsWith("\\"))
+                string assembly_path = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
+                if (!assembly_path.EndsWith("\\"))
                 {
-                    assembly_assemblypath += "\\";
+                    assembly_path += "\\";
                 }
 
 
                 string application_settingspath;
-                application_settingspath = assembly_assemblypath + "SkyCiv_settings\\";
+                application_settingspath = assembly_path + "SkyCiv_settings\\";
                 settings_path = application_settingspath;
                 string config_settings_path = application_settingspath + "config.json";
                 if (System.IO.File.Exists(config_settings_path))

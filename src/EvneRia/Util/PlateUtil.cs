@@ -21,7 +21,7 @@ namespace EvneRia.Util
             var second_features = SketchUtil.GetAllFeaturesByType(modelDoc2, "Extrusion", false);
             var third_features = SketchUtil.GetAllFeaturesByType(modelDoc2, "ExtruRefSurface", false);
 
-            // ✅ 合并三个特征数组
+            // 合并三个特征数组
             first_features.AddRange(second_features);
             first_features.AddRange(third_features);
 
@@ -35,14 +35,14 @@ namespace EvneRia.Util
             //iterate through feature list
             for (int i = 0; i < first_features.Count; i++)
             {
-                var _feature = first_features[i];
+                var feature = first_features[i];
 
-                var faces = _feature.GetFaces();
+                var faces = feature.GetFaces();
                 if (faces != null)
                 {
-                    if (!prev_edge_names.Contains(_feature.Name))
+                    if (!prev_edge_names.Contains(feature.Name))
                     {
-                        prev_edge_names.Add(_feature.Name);
+                        prev_edge_names.Add(feature.Name);
 
                     }
                     else
@@ -51,7 +51,7 @@ namespace EvneRia.Util
                     }
                     for (int j = 0; j < 1; j++)
                     {
-                        var facex = (SolidWorks.Interop.sldworks.Face2)((object[])faces)[j];
+                        var face = (SolidWorks.Interop.sldworks.Face2)((object[])faces)[j];
 
                         Plate plate = new Plate(plateCount, "floor");
 
@@ -62,13 +62,13 @@ namespace EvneRia.Util
                         List<int> nodeIds = new List<int>();
 
                         /* all the edges */
-                        var edgeObjects = (object[])facex.GetEdges();
+                        var edgeObjects = (object[])face.GetEdges();
 
-                        var ICE_check = false;
+                        var hasIntermediatePoints = false;
 
                         foreach (var edgeObject in edgeObjects)
                         {
-                            ICE_check = false;
+                            hasIntermediatePoints = false;
                             var edge = (SolidWorks.Interop.sldworks.Edge)edgeObject;
 
                             if (edge.IGetCurve() != null)
@@ -80,7 +80,7 @@ namespace EvneRia.Util
 
                                 if (line_nodes != null && line_nodes.Count > 0)
                                 {
-                                    ICE_check = true;
+                                    hasIntermediatePoints = true;
                                     for (int k = 0; k + 1 < nodes_pts_cur_edge.Count(); k++)
                                     {
 
@@ -133,7 +133,7 @@ namespace EvneRia.Util
                                     boundBoxPts.Add(point1);
                                 }
 
-                                if (ICE_check == true)
+                                if (hasIntermediatePoints == true)
                                 {
                                     boundBoxPts.AddRange(line_nodes);
                                 }
@@ -273,7 +273,7 @@ namespace EvneRia.Util
                     Plate plate = new Plate(plateCount++, "floor");
                     List<int> nodeIds = new List<int>();
                     List<XYZ> boundBoxPts = new List<XYZ>();
-                    // --- ① 收 Outer Loop、这一步是为了让plate带有从身体那里提取出来的顶点数据
+                    // 收 Outer Loop、这一步是为了让plate带有从身体那里提取出来的顶点数据
                     object[] loops = face.GetLoops() as object[];
                     if (loops == null) { continue; }
                     foreach (SolidWorks.Interop.sldworks.Loop2 loop in loops)
@@ -322,14 +322,14 @@ namespace EvneRia.Util
                         }
                     }
 
-                    // ③ 创建对应的 Plate（参考 Extrusion 版）
+                    // 创建对应的 Plate（参考 Extrusion 版）
                     if (nodeIds.Distinct().Count() >= 3)
                     {
                         plate.nodes = nodeIds.ToArray();
                         platesList.Add(plate);
                     }
 
-                    // ④ 组成杆件，防止重复
+                    // 组成杆件，防止重复
                     for (int i = 0; i < nodeIds.Count; i++)
                     {
                         int idA = nodeIds[i];
