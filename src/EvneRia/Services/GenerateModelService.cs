@@ -1013,21 +1013,7 @@ namespace EvneRia.Services
                                                 }
                                             }
                                             // angles about the center, in the arc's plane, from the first point
-                                            EvneRia.Models.XYZ FromCenter(SkyCivAPI.Models.Node p) => new EvneRia.Models.XYZ(p.X - centerPt.X, p.Y - centerPt.Y, p.Z - centerPt.Z);
-                                            var refVec = arcNodes.Count > 0 ? FromCenter(arcNodes[0]) : null;
-                                            var normal = arcNodes.Select(p => EvneRia.Util.NodeUtil.Cross(refVec, FromCenter(p))).FirstOrDefault(v => EvneRia.Util.SketchUtil.Dot(v, v) > 1e-12) ?? new EvneRia.Models.XYZ(0, 0, 1);
-                                            arcNodes.Sort(new Comparison<SkyCivAPI.Models.Node>((a, b) =>
-                                            {
-                                                double GetAngle(SkyCivAPI.Models.Node p)
-                                                {
-                                                    return EvneRia.Util.SketchUtil.VectorAngleInPlane(FromCenter(p), refVec, normal);
-                                                }
-
-                                                double angleA = GetAngle(a);
-                                                double angleB = GetAngle(b);
-
-                                                return angleA.CompareTo(angleB);
-                                            }));
+                                            EvneRia.Util.SketchUtil.SortAroundCenter(arcNodes, centerPt);
 
                                             // Add members by looping through sorted list
                                             for (int x = 0; x < arcNodes.Count; x++)
@@ -1196,21 +1182,7 @@ namespace EvneRia.Services
                                         }
                                     }
                                     // angles about the center, in the arc's plane, from the first point
-                                    EvneRia.Models.XYZ FromCenter(SkyCivAPI.Models.Node p) => new EvneRia.Models.XYZ(p.X - centerPt.X, p.Y - centerPt.Y, p.Z - centerPt.Z);
-                                    var refVec = arcNodes.Count > 0 ? FromCenter(arcNodes[0]) : null;
-                                    var normal = arcNodes.Select(p => EvneRia.Util.NodeUtil.Cross(refVec, FromCenter(p))).FirstOrDefault(v => EvneRia.Util.SketchUtil.Dot(v, v) > 1e-12) ?? new EvneRia.Models.XYZ(0, 0, 1);
-                                    arcNodes.Sort(new Comparison<SkyCivAPI.Models.Node>((a, b) =>
-                                    {
-                                        double GetAngle(SkyCivAPI.Models.Node p)
-                                        {
-                                            return EvneRia.Util.SketchUtil.VectorAngleInPlane(FromCenter(p), refVec, normal);
-                                        }
-
-                                        double angleA = GetAngle(a);
-                                        double angleB = GetAngle(b);
-
-                                        return angleA.CompareTo(angleB);
-                                    }));
+                                    EvneRia.Util.SketchUtil.SortAroundCenter(arcNodes, centerPt);
 
                                     // Add members by looping through sorted list
                                     for (int i = 0; i < arcNodes.Count; i++)

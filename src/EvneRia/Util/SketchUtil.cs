@@ -270,6 +270,15 @@ namespace EvneRia.Util
             return sign > 0 ? angle : 2 * Math.PI - angle;
         }
 
+        /// <summary>Orders points of an arc or circle by their angle about its center, in its plane, from the first point.</summary>
+        public static void SortAroundCenter(List<Node> arcNodes, XYZ center)
+        {
+            XYZ FromCenter(Node n) => new XYZ(n.X - center.X, n.Y - center.Y, n.Z - center.Z);
+            XYZ refVec = arcNodes.Count > 0 ? FromCenter(arcNodes[0]) : null;
+            XYZ normal = arcNodes.Select(n => NodeUtil.Cross(refVec, FromCenter(n))).FirstOrDefault(v => Dot(v, v) > 1e-12) ?? new XYZ(0, 0, 1);
+            arcNodes.Sort((a, b) => VectorAngleInPlane(FromCenter(a), refVec, normal).CompareTo(VectorAngleInPlane(FromCenter(b), refVec, normal)));
+        }
+
         public static double Dot(XYZ a, XYZ b) => a.X * b.X + a.Y * b.Y + a.Z * b.Z;
 
         public static bool XYZEquals(XYZ a, XYZ b, double tol) =>
@@ -569,14 +578,7 @@ namespace EvneRia.Util
                         }
                     }
                     // Connect in order around the arc/circle: angles about its center, in its plane, from the first point
-                    XYZ FromCenter(Node n) => new XYZ(n.X - c[0], n.Y - c[1], n.Z - c[2]);
-                    XYZ refVec = arcNodes.Count > 0 ? FromCenter(arcNodes[0]) : null;
-                    XYZ normal = arcNodes.Select(n => NodeUtil.Cross(refVec, FromCenter(n))).FirstOrDefault(v => Dot(v, v) > 1e-12) ?? new XYZ(0, 0, 1);
-                    arcNodes.Sort((a, b) => {
-                        double angA = VectorAngleInPlane(FromCenter(a), refVec, normal);
-                        double angB = VectorAngleInPlane(FromCenter(b), refVec, normal);
-                        return angA.CompareTo(angB);
-                    });
+                    SortAroundCenter(arcNodes, new XYZ(c[0], c[1], c[2]));
                     for (int i = 0; i < arcNodes.Count; i++)
                     {
                         int memberA = arcNodes[i].Index;
